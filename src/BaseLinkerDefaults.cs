@@ -6,7 +6,9 @@ namespace MelveVo.Plugin.Misc.BaseLinker
     /// Constants used by the BaseLinker plugin.</summary>
     public static class BaseLinkerDefaults
     {
-        public const string ViewsPath = "~/Plugins/MelveVo.BaseLinker/Views/";
+        public const string ViewsPath = "~/Plugins/MelveVo.Plugin.Misc.BaseLinker/Views/";
+
+        public const string ORDER_CARD_VIEW_PATH = ViewsPath + "OrderCard.cshtml";
 
         /// <summary>
         /// Connector version reported to BaseLinker in the "OK" response.</summary>
@@ -32,6 +34,14 @@ namespace MelveVo.Plugin.Misc.BaseLinker
 
         public const string HideLogSearchBlockAttribute = "ZENDATRABaseLinkerPage.HideLogSearchBlock";
         public const string HideOrderBlockAttribute = "ZENDATRABaseLinkerPage.HideOrderBlock";
+
+        /// <summary>
+        /// Customer attribute that shows the administrator details on the order card.</summary>
+        public const string ZENDATRAIsAdminAttributeKey = "ZENDATRABaseLinkerPage.IsAdmin";
+
+        /// <summary>
+        /// Permission needed to see the order card.</summary>
+        public const string AccessPermissionName = Nop.Services.Security.StandardPermission.Orders.ORDERS_VIEW;
 
         /// <summary>
         /// Shipment attribute holding the courier code.</summary>
@@ -165,6 +175,15 @@ namespace MelveVo.Plugin.Misc.BaseLinker
         public const string ErrorTestMode = "test_mode";
         public const string ErrorInternal = "internal_error";
 
+        public const string SuccessStatus = "SUCCESS";
+
+        public static class Localization
+        {
+            /// <summary>
+            /// Order note added with a tracking number: {0} courier, {1} number, {2} tracking URL.</summary>
+            public const string TrackingNumberPatternAdd = "Plugins.MelveVo.Plugin.Misc.BaseLinker.TrackingNumberAdded";
+        }
+
         public const string LicenseExpiredText = @"The licence of the MelveVo BaseLinker Integration plugin has expired. Renew it on the plugin configuration page in nopCommerce.";
 
         /// <summary>Product page URL.</summary>
@@ -172,6 +191,8 @@ namespace MelveVo.Plugin.Misc.BaseLinker
 
         /// <summary>Documentation URL.</summary>
         public const string DocumentationUrl = @"https://www.plugin-vendor.example/documentation-nopbaselinker";
+        /// <summary>Licence server URL.</summary>
+        public const string LicenseServerUrl = @"https://www.plugin-vendor.example/api/license";
         public const string ApiUrl = "https://api.baselinker.com/connector.php";
         public const string UserAgent = @"MelveVo-nopCommerce-BaseLinker/1.00";
         public const int ApiTimeoutSeconds = 30;

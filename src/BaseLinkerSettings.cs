@@ -6,6 +6,18 @@ namespace MelveVo.Plugin.Misc.BaseLinker
 {
     public class BaseLinkerSettings : ISettings
     {
+        // Connector responses and log texts
+        public const string JsonContentType = "application/json; charset=utf-8";
+        public const string MissingPasswordErrorText = "No communication password (bl_pass).";
+        public const string InvalidPasswordErrorText = "Incorrect communication password.";
+        public const string IpBlockedErrorText = "Too many failed attempts. Try again later.";
+        public const string PluginDisabledErrorText = "The BaseLinker integration is disabled in the shop.";
+        public const string UnknownErrorErrorText = "Internal error of the shop.";
+        public const string LicenseBlockedLogPrefix = ": connector call refused, licence: ";
+        public const string UnhandledErrorConnectorPrefix = ": connector action ";
+        public const string UnhandledErrorStorePrefix = " failed in store ";
+        public const string UnhandledErrorMessagePrefix = ": ";
+
         public bool Enabled { get; set; }
         public string CommunicationPassword { get; set; }
 

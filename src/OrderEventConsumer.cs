@@ -55,7 +55,7 @@ public class OrderEventConsumer :
         }
 
         // Skip updates that belong to an inbound import.
-        if (_httpContextAccessor.HttpContext?.Items.ContainsKey(BaseLinkerOrderImporter.ImportContextKey) == true)
+        if (_httpContextAccessor.HttpContext?.Items.ContainsKey(BaseLinkerDefaults.InboundContextKey) == true)
         {
             return null;
         }

@@ -190,7 +190,7 @@ public class BaseLinkerApiClient
         string token,
         string method,
         object parameters,
-        bool isRead)
+        bool isRead = false)
         where TResponse : ApiEnvelope
     {
         if (string.IsNullOrWhiteSpace(token))

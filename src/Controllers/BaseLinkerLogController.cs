@@ -109,7 +109,7 @@ public class BaseLinkerLogController : BaseAdminController
         {
             var status = await _license.GetLicenseStatusAsync();
 
-            if (status == LicenseStatus.Active || status == LicenseStatus.Development)
+            if (status == LicenseStatus.Registered || status == LicenseStatus.Development)
             {
                 _notificationService.WarningNotification(msg, false);
                 return;
@@ -161,7 +161,7 @@ public class BaseLinkerLogController : BaseAdminController
             logLevelId: searchModel.LogLevelId > 0 ? searchModel.LogLevelId : null,
             orderId: searchModel.OrderId > 0 ? searchModel.OrderId : null,
             searchText: searchModel.SearchText,
-            page: searchModel.Page - 1,
+            pageIndex: searchModel.Page - 1,
             pageSize: searchModel.PageSize);
 
         var orders = (await _orderService.GetOrdersByIdsAsync(logItems

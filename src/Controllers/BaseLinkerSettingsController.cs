@@ -69,8 +69,8 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
             _managePlugin = vsn;
         }
 
-        private static string BuildViewPath(string text)
-            => "<div style=\"padding:6px 0 6px 18px;border-left:3px solid #d6d0c2\">" + text + "</div>";
+        private static string BuildViewPath(string viewName)
+            => BaseLinkerDefaults.ViewsPath + viewName;
 
         private IActionResult RedirectToConfigureView()
             => RedirectToAction("Configure", "BaseLinkerSettings", new { area = AreaNames.ADMIN });
@@ -525,7 +525,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
         {
             if (await _managePlugin.RenewTrialPeriodAsync())
             {
-                _notificationService.SuccessNotification("Plugins.MelveVo.Plugin.Misc.BaseLinker.TrialPeriodExtended");
+                _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.TrialPeriodExtended"));
             }
             else
             {
@@ -549,7 +549,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
             {
                 _notificationService.SuccessNotification(string.Format( 
                     await _localizationService.GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.ListsReloaded"),
-                    result.Statuses.Count));
+                    result.Sources.Count));
 
                 return;
             }
@@ -567,7 +567,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
             if (!string.IsNullOrEmpty(licenceMessage))
             {
                 var status = await _managePlugin.GetLicenseStatusAsync();
-                if (status == LicenseStatus.Valid || status == LicenseStatus.Development)
+                if (status == LicenseStatus.Registered || status == LicenseStatus.Development)
                 {
                     _notificationService.WarningNotification(licenceMessage, false);
                 }

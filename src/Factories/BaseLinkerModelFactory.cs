@@ -99,8 +99,8 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
             {
                 ActiveStoreScopeConfiguration = storeScope,
                 Enabled = settings.Enabled,
-                ConnectorUrl = (storeRootUrl + "MelveVo/BaseLinker/Connector"),
-                ConnectorPhpUrl = (storeRootUrl + "bl-connector.php"),
+                ConnectorUrl = (storeRootUrl + BaseLinkerDefaults.ConnectorPath),
+                ConnectorPhpUrl = (storeRootUrl + BaseLinkerDefaults.ConnectorPhpPath),
                 HasPassword = !string.IsNullOrWhiteSpace(settings.CommunicationPassword),
                 ExportOrdersOfAllStores = settings.ExportOrdersOfAllStores,
                 TestMode = settings.TestMode,
@@ -174,11 +174,11 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
                 }
                 model.SamePassword = num > 1;
             }
-            var nullable = storeScope <= 0 ? stores.Select(item => _connectorService.GetLastCall(item.Id)).Where(call => call.HasValue).OrderByDescending(call => call.Value.TimeUtc).FirstOrDefault() : _connectorService.GetLastCall(storeScope);
+            var nullable = storeScope <= 0 ? stores.Select(item => _connectorService.GetLastCall(item.Id)).Where(call => call.HasValue).OrderByDescending(call => call.Value.When).FirstOrDefault() : _connectorService.GetLastCall(storeScope);
             if (nullable.HasValue)
             {
-                DateTime date = await _dateTimeHelper.ConvertToUserTimeAsync(nullable.Value.TimeUtc, DateTimeKind.Utc);
-                model.LastCall = string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.Message.LastCall"), date.ToString("yyyy-MM-dd HH:mm:ss"), nullable.Value.Login);
+                DateTime date = await _dateTimeHelper.ConvertToUserTimeAsync(nullable.Value.When, DateTimeKind.Utc);
+                model.LastCall = string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.Message.LastCall"), date.ToString("yyyy-MM-dd HH:mm:ss"), nullable.Value.Action);
             }
             model.AvailableOrderStatuses = await ToSelectListItemsAsync(Nop.Core.Domain.Orders.OrderStatus.Pending);
             model.AvailableAdjustmentModes = await ToSelectListItemsAsync(settings.AdjustmentMode);

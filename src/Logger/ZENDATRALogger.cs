@@ -52,6 +52,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Logger
                         fileInfo.Delete();
                     }
 
+                    fileInfo.Directory?.Create();
                     using (var fs = new System.IO.FileStream(fileInfo.FullName, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.Read))
                     using (var sw = new System.IO.StreamWriter(fs))
                     {

@@ -136,7 +136,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
         var response = await _apiClient.CallAsync<GetOrderSourcesResponse>(token, BaseLinkerApiMethods.GetOrderSources, new EmptyRequest(), true);
         var shops = new Dictionary<int, string>();
 
-        if (response?.Sources != null && response.Sources.TryGetValue("order_sources", out var orderSources) && orderSources != null)
+        if (response?.Sources != null && response.Sources.TryGetValue("shop", out var orderSources) && orderSources != null)
         {
             foreach (var (sourceIdText, sourceName) in orderSources)
             {
@@ -186,7 +186,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
     /// <param name="settings">Plugin settings.</param>
     /// <param name="storeId">Store identifier.</param>
     /// <returns>Available order sources.</returns>
-    public virtual async Task<(IDictionary<int, string> Shops, string ErrorMessage)> TestConnectionAsync(BaseLinkerSettings settings, int storeId)
+    public virtual async Task<(IDictionary<int, string> Sources, string Error)> TestConnectionAsync(BaseLinkerSettings settings, int storeId)
     {
         var stopwatch = Stopwatch.StartNew();
 
@@ -194,7 +194,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
         {
             var shops = await GetShopSourcesCoreAsync(settings.ApiToken);
             await _staticCacheManager.SetAsync(CacheKey(BaseLinkerCacheKeys.OrderSourcesCacheKey, settings.ApiToken), shops);
-            await _logService.LogAsync(settings, storeId, BaseLinkerLogType.ApiCall, BaseLinkerLogLevel.Information, "getOrderSources", $"Connection successful. Sources: {shops.Count}.", JsonConvert.SerializeObject(shops, Formatting.Indented), durationMs: (int)stopwatch.ElapsedMilliseconds);
+            await _logService.LogAsync(settings, storeId, BaseLinkerLogType.ApiCall, BaseLinkerLogLevel.Success, "getOrderSources", $"Connection successful. Sources: {shops.Count}.", JsonConvert.SerializeObject(shops, Formatting.Indented), durationMs: (int)stopwatch.ElapsedMilliseconds);
 
             return (shops, null);
         }
@@ -211,7 +211,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
     /// </summary>
     /// <param name="settings">Plugin settings.</param>
     /// <returns>Available order sources.</returns>
-    public virtual async Task<(IDictionary<int, string> Shops, string ErrorMessage)> GetShopSourcesAsync(BaseLinkerSettings settings)
+    public virtual async Task<(IDictionary<int, string> Sources, string Error)> GetShopSourcesAsync(BaseLinkerSettings settings)
     {
         if (string.IsNullOrWhiteSpace(settings?.ApiToken))
             return (new Dictionary<int, string>(), null);
@@ -239,7 +239,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
     /// </summary>
     /// <param name="settings">Plugin settings.</param>
     /// <returns>Available order statuses.</returns>
-    public virtual async Task<(IList<ApiOrderStatus> Statuses, string ErrorMessage)> GetOrderStatusesAsync(BaseLinkerSettings settings)
+    public virtual async Task<(IList<ApiOrderStatus> Statuses, string Error)> GetOrderStatusesAsync(BaseLinkerSettings settings)
     {
         if (string.IsNullOrWhiteSpace(settings?.ApiToken))
             return (new List<ApiOrderStatus>(), null);
@@ -294,7 +294,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
         if (order == null || baseLinkerStatusId <= 0)
             return;
 
-        await _recordService.QueueAsync(order.StoreId, order.Id, QueueAction.StatusPush, statusId: baseLinkerStatusId.ToString(CultureInfo.InvariantCulture));
+        await _recordService.QueueAsync(order.StoreId, order.Id, QueueAction.StatusPush, payload: baseLinkerStatusId.ToString(CultureInfo.InvariantCulture));
     }
 
     /// <summary>
@@ -382,7 +382,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
     /// </summary>
     /// <param name="order">Order.</param>
     /// <returns>True when all pending queue requests were processed successfully; otherwise error message.</returns>
-    public virtual async Task<(bool Success, string ErrorMessage)> PushNowAsync(Order order)
+    public virtual async Task<(bool Success, string Error)> PushNowAsync(Order order)
     {
         ArgumentNullException.ThrowIfNull(order);
 

@@ -231,20 +231,20 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
     public virtual async Task<ConnectorResult> ExecuteAsync(Store store, BaseLinkerSettings settings, ConnectorRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.Action))
-            throw new ConnectorException(BaseLinkerDefaults.ParameterError, "No action specified (action).");
+            throw new ConnectorException(BaseLinkerDefaults.ErrorNoAction, "No action specified (action).");
 
         var action = Normalize(request.Action);
 
         if (action == null || !GetSupportedMethods(settings).Contains(action))
-            throw new ConnectorException(BaseLinkerDefaults.MethodDisabled, $"Action {request.Action} is disabled or unknown.");
+            throw new ConnectorException(BaseLinkerDefaults.ErrorUnsupportedAction, $"Action {request.Action} is disabled or unknown.");
 
         switch (action)
         {
             case FileVersion:
                 var fileVersion = new ConnectorFileVersion
                 {
-                    Platform = BaseLinkerDefaults.PlatformCode,
-                    Version = BaseLinkerDefaults.PlatformVersion,
+                    Platform = BaseLinkerDefaults.ConnectorPlatform,
+                    Version = BaseLinkerDefaults.ConnectorVersion,
                     Standard = 4
                 };
                 return new ConnectorResult
@@ -303,7 +303,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
                 return await _orderImportService.OrderAddAsync(store, settings, request);
 
             default:
-                throw new ConnectorException(BaseLinkerDefaults.MethodDisabled, $"Action {request.Action} is disabled or unknown.");
+                throw new ConnectorException(BaseLinkerDefaults.ErrorUnsupportedAction, $"Action {request.Action} is disabled or unknown.");
         }
     }
 
@@ -334,7 +334,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
 
         var level = !failed
             ? result?.LogLevel ?? BaseLinkerLogLevel.Success
-            : errorCode == BaseLinkerDefaults.LoginError || errorCode == BaseLinkerDefaults.IpBlocked
+            : errorCode == BaseLinkerDefaults.ErrorIncorrectPassword || errorCode == BaseLinkerDefaults.ErrorTooManyAttempts
                 ? BaseLinkerLogLevel.Warning
                 : BaseLinkerLogLevel.Error;
 
@@ -450,7 +450,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
         LastCalls[storeId] = (DateTime.UtcNow, Normalize(action) ?? CommonHelper.EnsureMaximumLength(action, 50));
     }
 
-    public virtual (DateTime At, string Action)? GetLastCall(int storeId)
+    public virtual (DateTime When, string Action)? GetLastCall(int storeId)
     {
         return LastCalls.TryGetValue(storeId, out var lastCall) ? lastCall : null;
     }
@@ -532,7 +532,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
             }
             catch (ConnectorException exception)
             {
-                Step(fixtureName, exception.ErrorCode == BaseLinkerDefaults.MethodDisabled ? BaseLinkerLogLevel.Warning.ToString() : BaseLinkerLogLevel.Error.ToString(),
+                Step(fixtureName, exception.ErrorCode == BaseLinkerDefaults.ErrorUnsupportedAction ? BaseLinkerLogLevel.Warning.ToString() : BaseLinkerLogLevel.Error.ToString(),
                     null, stopwatch.ElapsedMilliseconds, exception.ErrorCode + " " + exception.ErrorText);
             }
             catch (Exception exception)
@@ -556,7 +556,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 using var content = new FormUrlEncodedContent(
                 [
-                    new("bl_password", settings.CommunicationPassword.Trim()),
+                    new(ConnectorRequest.PasswordField, settings.CommunicationPassword.Trim()),
                     new("action", FileVersion)
                 ]);
                 using var response = await client.PostAsync(connectorUrl, content, timeout.Token);
@@ -588,7 +588,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
         var level = result.Steps.Any(step => step.Result == BaseLinkerLogLevel.Error.ToString()) ? BaseLinkerLogLevel.Error
             : result.Steps.Any(step => step.Result == BaseLinkerLogLevel.Warning.ToString()) ? BaseLinkerLogLevel.Warning : BaseLinkerLogLevel.Success;
 
-        await _logService.LogAsync(settings, store.Id, BaseLinkerLogType.Diagnostic, level, "selfTest",
+        await _logService.LogAsync(settings, store.Id, BaseLinkerLogType.SelfTest, level, "selfTest",
             $"{result.Steps.Count(step => step.Result == BaseLinkerLogLevel.Success.ToString())} OK, " +
             $"{result.Steps.Count(step => step.Result == BaseLinkerLogLevel.Warning.ToString())} warnings, " +
             $"{result.Steps.Count(step => step.Result == BaseLinkerLogLevel.Error.ToString())} errors",

@@ -411,7 +411,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
 
         var adjustmentApplied = false;
 
-        if (settings.AdjustmentMode == AdjustmentMode.Enabled && productsTotal > decimal.Zero && productsTotal + primaryAdjustment >= decimal.Zero)
+        if (settings.AdjustmentMode == OrderAdjustmentMode.DistributeOverItems && productsTotal > decimal.Zero && productsTotal + primaryAdjustment >= decimal.Zero)
         {
             var ratio = (productsTotal + primaryAdjustment) / productsTotal;
 
@@ -466,7 +466,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
         var finalTotal = result.Sum(item => item.Price * item.Quantity) + shippingTotal;
         if (finalTotal != targetTotal)
         {
-            await _logService.LogAsync(settings, order.StoreId, BaseLinkerLogType.Info, BaseLinkerLogLevel.Debug, "CalculationMismatch", $"Order '{order.Id}' line total mismatch. Items: {finalTotal.ToString(CultureInfo.InvariantCulture)}, target: {targetTotal.ToString(CultureInfo.InvariantCulture)}.", entityId: order.Id);
+            await _logService.LogAsync(settings, order.StoreId, BaseLinkerLogType.OrderExport, BaseLinkerLogLevel.Success, "CalculationMismatch", $"Order '{order.Id}' line total mismatch. Items: {finalTotal.ToString(CultureInfo.InvariantCulture)}, target: {targetTotal.ToString(CultureInfo.InvariantCulture)}.", orderId: order.Id);
         }
 
         return result;
@@ -499,7 +499,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
     /// <param name="order">Nop commerce order.</param>
     /// <param name="settings">Plugin settings.</param>
     /// <returns>The exchange rate and currency code.</returns>
-    public virtual async Task<(decimal Rate, string CurrencyCode)> GetExportCurrencyAsync(Order order, BaseLinkerSettings settings)
+    public virtual async Task<(decimal Rate, string Code)> GetExportCurrencyAsync(Order order, BaseLinkerSettings settings)
     {
         if (settings.ExportAmountsInOrderCurrency &&
             !string.IsNullOrWhiteSpace(order.CustomerCurrencyCode) &&

@@ -263,7 +263,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
             line.Quantity = ConnectorRequest.ParseInt(ConnectorRequest.GetString(item, "quantity"))
                 ?? (int)(ConnectorRequest.ParseDecimal(ConnectorRequest.GetString(item, "quantity")) ?? 0);
             line.PriceGross = ConnectorRequest.ParseDecimal(ConnectorRequest.GetString(item, "price_brutto")) ?? 0;
-            line.TaxRate = Math.Max(0, ConnectorRequest.ParseDecimal(ConnectorRequest.GetString(item, "price_netto")) ?? 0);
+            line.TaxRate = Math.Max(0, ConnectorRequest.ParseDecimal(ConnectorRequest.GetString(item, "tax_rate")) ?? 0);
 
             line.AttributeName = ConnectorRequest.GetString(item, "attribute_name")?.Trim();
 

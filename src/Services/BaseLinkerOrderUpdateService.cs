@@ -513,8 +513,8 @@ public class BaseLinkerOrderUpdateService : IBaseLinkerOrderUpdateService
 
         if (shipment is not null)
         {
-            await _genericAttributeService.SaveAttributeAsync(shipment, BaseLinkerDefaults.Attributes.ShipmentCourierAttribute, courier ?? string.Empty);
-            await _genericAttributeService.SaveAttributeAsync(shipment, BaseLinkerDefaults.Attributes.ShipmentTrackingUrlAttribute, trackingUrl ?? string.Empty);
+            await _genericAttributeService.SaveAttributeAsync(shipment, BaseLinkerDefaults.ShipmentCourierAttribute, courier ?? string.Empty);
+            await _genericAttributeService.SaveAttributeAsync(shipment, BaseLinkerDefaults.ShipmentTrackingUrlAttribute, trackingUrl ?? string.Empty);
         }
 
         var record = await _recordService.GetOrCreateLinkAsync(order.Id, order.StoreId, OrderLinkDirection.Exported);

@@ -241,7 +241,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Services
         }
 
         /// <inheritdoc />
-        public virtual async Task<(int pending, int failed)> CountQueueItemsAsync(int? storeId)
+        public virtual async Task<(int Pending, int Failed)> CountQueueItemsAsync(int? storeId)
         {
             var baseQuery = _queueRepository.Table;
             if (storeId.HasValue)
