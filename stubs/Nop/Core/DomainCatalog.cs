@@ -13,6 +13,29 @@ namespace Nop.Core.Domain.Catalog
         public string Message { get; set; }
         public DateTime CreatedOnUtc { get; set; }
     }
+    public class Manufacturer : BaseEntity
+    {
+        public string Name { get; set; }
+        public bool Published { get; set; }
+        public bool Deleted { get; set; }
+    }
+    public class ProductManufacturer : BaseEntity
+    {
+        public int ProductId { get; set; }
+        public int ManufacturerId { get; set; }
+        public int DisplayOrder { get; set; }
+    }
+}
+namespace Nop.Core.Domain.Seo
+{
+    public class UrlRecord : BaseEntity
+    {
+        public int EntityId { get; set; }
+        public string EntityName { get; set; }
+        public string Slug { get; set; }
+        public bool IsActive { get; set; }
+        public int LanguageId { get; set; }
+    }
 }
 namespace Nop.Core.Domain.Tax
 {

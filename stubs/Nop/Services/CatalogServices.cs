@@ -424,3 +424,48 @@ namespace Nop.Services.Attributes
         private static string NameOf(BaseEntity entity) => entity?.GetType().GetProperty("Name")?.GetValue(entity) as string;
     }
 }
+namespace Nop.Services.Catalog
+{
+    public class ManufacturerService : IManufacturerService
+    {
+        private readonly IRepository<Manufacturer> _manufacturerRepository;
+        private readonly IRepository<ProductManufacturer> _productManufacturerRepository;
+
+        public ManufacturerService(IRepository<Manufacturer> manufacturerRepository, IRepository<ProductManufacturer> productManufacturerRepository)
+        {
+            _manufacturerRepository = manufacturerRepository;
+            _productManufacturerRepository = productManufacturerRepository;
+        }
+
+        public async Task<IList<ProductManufacturer>> GetProductManufacturersByProductIdAsync(int productId, bool showHidden = false)
+        {
+            var manufacturers = _manufacturerRepository.Table.Where(manufacturer => !manufacturer.Deleted && (showHidden || manufacturer.Published)).Select(manufacturer => manufacturer.Id);
+            return await _productManufacturerRepository.Table.Where(mapping => mapping.ProductId == productId && manufacturers.Contains(mapping.ManufacturerId))
+                .OrderBy(mapping => mapping.DisplayOrder).ToListAsync();
+        }
+
+        public Task<Manufacturer> GetManufacturerByIdAsync(int manufacturerId) => _manufacturerRepository.GetByIdAsync(manufacturerId);
+    }
+}
+namespace Nop.Services.Seo
+{
+    using Nop.Core.Domain.Seo;
+
+    /// <summary>The entity's active slug (language-neutral when none for the language).</summary>
+    public class UrlRecordService : IUrlRecordService
+    {
+        private readonly IRepository<UrlRecord> _urlRecordRepository;
+
+        public UrlRecordService(IRepository<UrlRecord> urlRecordRepository)
+        {
+            _urlRecordRepository = urlRecordRepository;
+        }
+
+        public async Task<string> GetSeNameAsync<T>(T entity, int? languageId = null) where T : BaseEntity
+        {
+            var entityName = entity.GetType().Name;
+            var records = await _urlRecordRepository.Table.Where(record => record.EntityId == entity.Id && record.EntityName == entityName && record.IsActive).ToListAsync();
+            return (records.FirstOrDefault(record => record.LanguageId == (languageId ?? 0)) ?? records.FirstOrDefault(record => record.LanguageId == 0))?.Slug ?? string.Empty;
+        }
+    }
+}

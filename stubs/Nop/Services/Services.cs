@@ -207,7 +207,11 @@ namespace Nop.Services.Catalog
         Task<IList<Category>> GetAllCategoriesAsync(int storeId = 0, bool showHidden = false);
         Task<string> GetFormattedBreadCrumbAsync(Category category, IList<Category> allCategories = null, string separator = ">>", int languageId = 0);
     }
-    public interface IManufacturerService { }
+    public interface IManufacturerService
+    {
+        Task<IList<ProductManufacturer>> GetProductManufacturersByProductIdAsync(int productId, bool showHidden = false);
+        Task<Manufacturer> GetManufacturerByIdAsync(int manufacturerId);
+    }
     public interface ISpecificationAttributeService
     {
         Task<IList<ProductSpecificationAttribute>> GetProductSpecificationAttributesAsync(int productId = 0, int specificationAttributeOptionId = 0);
@@ -338,7 +342,13 @@ namespace Nop.Services.Customers
         Task<bool> IsRegisteredAsync(Customer customer, bool onlyActiveCustomerRoles = true);
     }
 }
-namespace Nop.Services.Seo { public interface IUrlRecordService { } }
+namespace Nop.Services.Seo
+{
+    public interface IUrlRecordService
+    {
+        Task<string> GetSeNameAsync<T>(T entity, int? languageId = null) where T : BaseEntity;
+    }
+}
 namespace Nop.Services.Media
 {
     public interface IPictureService

@@ -1,0 +1,2 @@
+// The start: the stand-in nopCommerce web host (see NopHost).
+Nop.Web.NopHost.CreateApp(args).Run();
