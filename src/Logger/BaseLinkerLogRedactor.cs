@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Logger
                 return text;
 
             var redacted = SecretKeyValueRegex.Replace(text, match => $"{match.Groups["key"].Value}{match.Groups["sep"].Value}[REDACTED]");
-            redacted = SecretXmlTagRegex.Replace(redacted, match => $"{match.Groups["open"].Value}{match.Groups["key"].Value}]]></{match.Groups["key"].Value}>");
+            redacted = SecretXmlTagRegex.Replace(redacted, match => $"{match.Groups["open"].Value}[REDACTED]");
             redacted = PiiKeyValueRegex.Replace(redacted, match => $"{match.Groups["key"].Value}{match.Groups["sep"].Value}{Mask(match.Groups["value"].Value)}");
             redacted = PiiXmlTagRegex.Replace(redacted, match => $"{match.Groups["open"].Value}{Mask(match.Groups["value"].Value)}");
 

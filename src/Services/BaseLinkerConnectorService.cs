@@ -190,6 +190,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
             methods.AddRange([
                 ProductsList,
                 ProductsData,
+                ProductsPrices,
                 ProductsQuantity
             ]);
 

@@ -33,7 +33,7 @@ public static class NopHost
     /// <summary>Builds the host; <paramref name="configure"/> lets a test change configuration or services before the build.</summary>
     public static WebApplication CreateApp(string[] args, Action<WebApplicationBuilder> configure = null)
     {
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory, ApplicationName = typeof(NopHost).Assembly.GetName().Name });
         builder.Host.UseDefaultServiceProvider(options => { options.ValidateScopes = false; options.ValidateOnBuild = false; });
         var services = builder.Services;
         var configuration = builder.Configuration;
@@ -60,6 +60,9 @@ public static class NopHost
             foreach (var contract in type.GetInterfaces().Where(contract => contract.Namespace?.StartsWith("Nop.") == true
                          && !typeof(System.Collections.IEnumerable).IsAssignableFrom(contract) && !contract.Name.StartsWith("IEntityBuilder") && contract != typeof(Nop.Data.Mapping.INameCompatibility)))
                 services.AddScoped(type.IsGenericTypeDefinition ? contract.GetGenericTypeDefinition() : contract, type);
+
+        services.AddSingleton<Nop.Core.Caching.IStaticCacheManager, Nop.Core.Caching.MemoryCacheManager>();
+        services.AddSingleton<Nop.Core.Caching.ILocker, Nop.Core.Caching.Locker>();
 
         // settings classes are resolved for the current store, as nopCommerce does
         foreach (var type in typeof(ISettings).Assembly.GetExportedTypes().Concat(PluginAssembly.GetExportedTypes())
@@ -172,8 +175,9 @@ public static class NopHost
         }
     }
 
-    private static string InstalledPluginsFile(IServiceProvider provider) =>
-        provider.GetRequiredService<INopFileProvider>().MapPath("~/App_Data/plugins.json");
+    /// <summary>The installed plugins and their versions, kept beside the SQLite file.</summary>
+    private static string InstalledPluginsFile(IServiceProvider provider) => Path.Combine(Path.GetDirectoryName(
+        new SqliteConnectionStringBuilder(provider.GetRequiredService<DataSettings>().ConnectionString).DataSource)!, "plugins.json");
 
     private static Dictionary<string, string> ReadInstalledPlugins(IServiceProvider provider) =>
         File.Exists(InstalledPluginsFile(provider))

@@ -211,10 +211,10 @@ namespace Nop.Services.Localization
 }
 namespace Nop.Core.Caching
 {
-    /// <summary>In-process cache; keys are formatted with their parameters, removal by prefix matches keys and their prefixes.</summary>
+    /// <summary>In-process cache (one per host); keys are formatted with their parameters, removal by prefix matches keys and their prefixes.</summary>
     public class MemoryCacheManager : IStaticCacheManager
     {
-        private static readonly ConcurrentDictionary<string, (CacheKey Key, object Value)> Entries = new();
+        private readonly ConcurrentDictionary<string, (CacheKey Key, object Value)> Entries = new();
 
         public CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters) =>
             new(string.Format(CultureInfo.InvariantCulture, cacheKey.Key, cacheKeyParameters), cacheKey.Prefixes.Select(prefix => string.Format(CultureInfo.InvariantCulture, prefix, cacheKeyParameters)).ToArray())
@@ -255,10 +255,10 @@ namespace Nop.Core.Caching
         }
     }
 
-    /// <summary>In-process lock: an action whose resource is already locked is not run.</summary>
+    /// <summary>In-process lock (one per host): an action whose resource is already locked is not run.</summary>
     public class Locker : ILocker
     {
-        private static readonly ConcurrentDictionary<string, SemaphoreSlim> Locks = new();
+        private readonly ConcurrentDictionary<string, SemaphoreSlim> Locks = new();
 
         public async Task<bool> PerformActionWithLockAsync(string resource, TimeSpan expirationTime, Func<Task> action)
         {

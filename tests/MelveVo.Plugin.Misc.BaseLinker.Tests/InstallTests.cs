@@ -1,0 +1,71 @@
+using MelveVo.Plugin.Misc.BaseLinker.Data;
+using MelveVo.Plugin.Misc.BaseLinker.Domain;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Cms;
+using Nop.Data;
+using Nop.Data.Mapping;
+using Nop.Services.Configuration;
+using Nop.Services.Localization;
+using Nop.Services.ScheduleTasks;
+using Nop.Web;
+using LinqToDB.Data;
+
+namespace MelveVo.Plugin.Misc.BaseLinker.Tests;
+
+public class InstallTests
+{
+    private static Task<List<string>> QueryAsync(IServiceProvider services, string sql) =>
+        Task.FromResult(services.GetRequiredService<NopDataConnection>().Query<string>(sql).ToList());
+
+    [Fact]
+    public async Task Install_creates_tables_settings_task_widget_and_resources_and_uninstall_removes_them()
+    {
+        await using var host = await TestHost.StartAsync();
+
+        await host.RunAsync(async services =>
+        {
+            var tables = await QueryAsync(services, "SELECT name FROM sqlite_master WHERE type = 'table'");
+            Assert.Subset(tables.ToHashSet(), new[] { typeof(BaseLinkerOrderLink), typeof(BaseLinkerQueueItem), typeof(BaseLinkerLog), typeof(BaseLinkerMethod) }
+                .Select(NameCompatibilityManager.GetTableName).ToHashSet());
+            var uniqueIndexes = await QueryAsync(services, "SELECT name FROM sqlite_master WHERE type = 'index' AND sql LIKE 'CREATE UNIQUE%'");
+            Assert.Contains("IX_ZENDATRA_BL_Order_OrderId", uniqueIndexes);
+            Assert.Contains("IX_ZENDATRA_BL_Method_KindId_MethodKey", uniqueIndexes);
+
+            var settings = await services.GetRequiredService<ISettingService>().LoadSettingAsync<BaseLinkerSettings>();
+            Assert.True(settings.Enabled);
+            Assert.Equal(8, settings.MaxPushAttempts);
+            Assert.Equal(IntegrationLogMode.All, settings.LogMode);
+            var task = await services.GetRequiredService<IScheduleTaskService>().GetTaskByTypeAsync(BaseLinkerDefaults.TaskType);
+            Assert.Equal(BaseLinkerDefaults.TaskSeconds, task.Seconds);
+            Assert.Contains(PluginLog.SystemName, services.GetRequiredService<WidgetSettings>().ActiveWidgetSystemNames);
+            Assert.NotEqual("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved",
+                await services.GetRequiredService<ILocalizationService>().GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved"));
+        });
+
+        await NopHost.UninstallPluginAsync(host.App.Services);
+
+        await host.RunAsync(async services =>
+        {
+            Assert.Null(await services.GetRequiredService<IScheduleTaskService>().GetTaskByTypeAsync(BaseLinkerDefaults.TaskType));
+            Assert.DoesNotContain(PluginLog.SystemName, (await services.GetRequiredService<ISettingService>().LoadSettingAsync<WidgetSettings>()).ActiveWidgetSystemNames);
+            Assert.False(await services.GetRequiredService<ISettingService>().SettingExistsAsync(new BaseLinkerSettings(), s => s.Enabled));
+            Assert.Equal("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved",
+                await services.GetRequiredService<ILocalizationService>().GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved"));
+            var tables = await QueryAsync(services, "SELECT name FROM sqlite_master WHERE type = 'table'");
+            Assert.DoesNotContain(NameCompatibilityManager.GetTableName(typeof(BaseLinkerLog)), tables);
+        });
+    }
+
+    [Fact]
+    public async Task Connector_route_answers_a_post_without_password_with_the_no_password_error()
+    {
+        await using var host = await TestHost.StartAsync();
+
+        foreach (var path in new[] { "/" + BaseLinkerDefaults.ConnectorPath, "/" + BaseLinkerDefaults.ConnectorPhpPath })
+        {
+            var response = await host.Client.PostAsync(path, new FormUrlEncodedContent(new Dictionary<string, string> { ["action"] = "FileVersion" }));
+            var json = Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync());
+            Assert.Equal(BaseLinkerDefaults.ErrorNoPassword, (string)json["error_code"]);
+        }
+    }
+}
