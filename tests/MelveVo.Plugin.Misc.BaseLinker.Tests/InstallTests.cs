@@ -57,6 +57,31 @@ public class InstallTests
     }
 
     [Fact]
+    public async Task A_start_with_a_newer_plugin_version_runs_the_update()
+    {
+        var first = await TestHost.StartAsync();
+        await first.RunAsync(async services =>
+        {
+            var settingService = services.GetRequiredService<ISettingService>();
+            var settings = await settingService.LoadSettingAsync<BaseLinkerSettings>();
+            settings.Version = 50;
+            await settingService.SaveSettingAsync(settings);
+            await services.GetRequiredService<ILocalizationService>().DeleteLocaleResourcesAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved");
+        });
+        await first.StopAsync();
+        File.WriteAllText(Path.Combine(first.Directory, "plugins.json"), $"{{\"{PluginLog.SystemName}\":\"0.50\"}}");
+
+        await using var second = await TestHost.StartAsync(directory: first.Directory);
+
+        await second.RunAsync(async services =>
+        {
+            Assert.Equal(100, (await services.GetRequiredService<ISettingService>().LoadSettingAsync<BaseLinkerSettings>()).Version);
+            Assert.NotEqual("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved",
+                await services.GetRequiredService<ILocalizationService>().GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved"));
+        });
+    }
+
+    [Fact]
     public async Task Connector_route_answers_a_post_without_password_with_the_no_password_error()
     {
         await using var host = await TestHost.StartAsync();

@@ -32,9 +32,10 @@ public sealed class TestHost : IAsyncDisposable
     public HttpClient Client { get; }
 
     /// <param name="licensed">Begins behind the licence check: the licence class answers Registered in this composition only.</param>
-    public static async Task<TestHost> StartAsync(bool licensed = false, Action<WebApplicationBuilder> configure = null)
+    /// <param name="directory">The folder of the SQLite file; a new one by default.</param>
+    public static async Task<TestHost> StartAsync(bool licensed = false, Action<WebApplicationBuilder> configure = null, string directory = null)
     {
-        var directory = Path.Combine(Path.GetTempPath(), "baselinker-tests", Guid.NewGuid().ToString("N"));
+        directory ??= Path.Combine(Path.GetTempPath(), "baselinker-tests", Guid.NewGuid().ToString("N"));
         var app = NopHost.CreateApp([], builder =>
         {
             builder.WebHost.UseTestServer();
@@ -59,11 +60,16 @@ public sealed class TestHost : IAsyncDisposable
 
     public Task RunAsync(Func<IServiceProvider, Task> action) => RunAsync<object>(async services => { await action(services); return null; });
 
+    public string Directory => _directory;
+
+    /// <summary>Stops the host and keeps its SQLite file, for a second start on it.</summary>
+    public async Task StopAsync() => await App.DisposeAsync();
+
     public async ValueTask DisposeAsync()
     {
         await App.DisposeAsync();
         SqliteConnection.ClearAllPools();
-        Directory.Delete(_directory, true);
+        System.IO.Directory.Delete(_directory, true);
     }
 }
 
