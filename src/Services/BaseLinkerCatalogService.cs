@@ -217,7 +217,7 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
             }
         }
 
-        result.Response = new JObject { ["updated_count"] = counter };
+        result.Response = new JObject { ["counter"] = counter };
         result.Count = counter;
         result.Summary = $"Updated stock for {counter} of {elements.Count} product variants{(settings.TestMode ? " (test mode)" : string.Empty)}." +
             (result.Notes.Any() ? "; " + string.Join("; ", result.Notes.Take(50)) : string.Empty);
@@ -282,7 +282,7 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
             counter++;
         }
 
-        result.Response = new JObject { ["updated_count"] = counter };
+        result.Response = new JObject { ["counter"] = counter };
         result.Count = counter;
         result.Summary = $"Updated prices for {counter} of {elements.Count} product variants{(settings.TestMode ? " (test mode)" : string.Empty)}." +
             (result.Notes.Any() ? "; " + string.Join("; ", result.Notes.Take(50)) : string.Empty);
@@ -468,9 +468,9 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
     {
         var elements = request.GetArray("products");
         if (elements.Count > MaxItemsPerRequest)
-            throw new ConnectorException("invalid_request", $"The request contains more than {MaxItemsPerRequest} items.");
+            throw new ConnectorException(ConnectorErrorCodes.Error, $"The request contains more than {MaxItemsPerRequest} items.");
         if (!elements.Any())
-            throw new ConnectorException("invalid_request", "The request does not contain any items.");
+            throw new ConnectorException(ConnectorErrorCodes.Error, "The request does not contain any items.");
         return elements;
     }
 
@@ -492,14 +492,14 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
             {
                 var price = await GetPriceAsync(product, context);
                 var rate = await GetTaxRateAsync(product, context);
-                item["price"] = ToGrossPrice(price, rate);
+                item["0"] = ToGrossPrice(price, rate);
                 foreach (var combination in data.CombinationsByProduct[product.Id])
                     item[combination.Id.ToString(CultureInfo.InvariantCulture)] = ToGrossPrice(await GetAttributesValueAsync(combination, price), rate);
             }
             else
             {
                 var quantity = GetAvailableQuantity(product, data, settings);
-                item["quantity"] = quantity;
+                item["0"] = quantity;
                 foreach (var combination in data.CombinationsByProduct[product.Id])
                     item[combination.Id.ToString(CultureInfo.InvariantCulture)] = GetCombinationQuantity(product, combination, quantity);
             }
@@ -507,7 +507,7 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
         }
 
         if (total > 1)
-            response["pagesCount"] = total;
+            response["pages"] = total;
 
         var entity = prices ? "Returned prices" : "Returned quantity";
         var result = new ConnectorResult

@@ -25,6 +25,12 @@ namespace Nop.Core.Domain.Catalog
         public int ManufacturerId { get; set; }
         public int DisplayOrder { get; set; }
     }
+    public class ProductPicture : BaseEntity
+    {
+        public int ProductId { get; set; }
+        public int PictureId { get; set; }
+        public int DisplayOrder { get; set; }
+    }
 }
 namespace Nop.Core.Domain.Seo
 {

@@ -325,13 +325,23 @@ namespace Nop.Services.Media
     public class PictureService : IPictureService
     {
         private readonly IRepository<Picture> _pictureRepository;
+        private readonly IRepository<ProductPicture> _productPictureRepository;
 
-        public PictureService(IRepository<Picture> pictureRepository)
+        public PictureService(IRepository<Picture> pictureRepository, IRepository<ProductPicture> productPictureRepository)
         {
             _pictureRepository = pictureRepository;
+            _productPictureRepository = productPictureRepository;
         }
 
         public Task<Picture> GetPictureByIdAsync(int pictureId) => _pictureRepository.GetByIdAsync(pictureId);
+
+        /// <summary>The product's pictures in display order.</summary>
+        public async Task<IList<Picture>> GetPicturesByProductIdAsync(int productId) =>
+            await (from mapping in _productPictureRepository.Table
+                   join picture in _pictureRepository.Table on mapping.PictureId equals picture.Id
+                   where mapping.ProductId == productId
+                   orderby mapping.DisplayOrder, mapping.Id
+                   select picture).ToListAsync();
 
         public Task<(string Url, Picture Picture)> GetPictureUrlAsync(Picture picture, int targetSize = 0, bool showDefaultPicture = true, string storeLocation = null)
         {

@@ -354,6 +354,7 @@ namespace Nop.Services.Media
     public interface IPictureService
     {
         Task<Picture> GetPictureByIdAsync(int pictureId);
+        Task<IList<Picture>> GetPicturesByProductIdAsync(int productId);
         Task<(string Url, Picture Picture)> GetPictureUrlAsync(Picture picture, int targetSize = 0, bool showDefaultPicture = true, string storeLocation = null);
     }
 }
