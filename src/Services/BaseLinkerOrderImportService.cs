@@ -163,15 +163,15 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
     public virtual async Task<ConnectorResult> OrderAddAsync(Nop.Core.Domain.Stores.Store store, BaseLinkerSettings settings, ConnectorRequest request)
     {
         if (settings.TestMode)
-            throw new ConnectorException("NOT_IMPLEMENTED", "Order import is disabled while test mode is on.");
+            throw new ConnectorException(BaseLinkerDefaults.ErrorTestMode, "Order import is disabled while test mode is on.");
 
-        var baseLinkerId = request.GetLong("order_id");
+        var baseLinkerId = request.GetLong("baselinker_id");
         if (baseLinkerId <= 0)
-            throw new ConnectorException("INCORRECT_REQUEST", "Missing or incorrect order_id parameter.");
+            throw new ConnectorException(BaseLinkerDefaults.ErrorBadParameters, "Missing or incorrect baselinker_id parameter.");
 
         var products = request.GetArray("products");
         if (!products.Any())
-            throw new ConnectorException("INCORRECT_REQUEST", "Order has no products.");
+            throw new ConnectorException(BaseLinkerDefaults.ErrorBadParameters, "Order has no products.");
 
         ConnectorResult? result = null;
 
@@ -189,7 +189,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
         }
 
         if (!lockTaken || result == null)
-            throw new ConnectorException("SERVICE_UNAVAILABLE", $"Another import of BaseLinker order {baseLinkerId} is in progress.");
+            throw new ConnectorException(BaseLinkerDefaults.ErrorInternal, $"Another import of BaseLinker order {baseLinkerId} is in progress.");
 
         return result;
     }
@@ -280,7 +280,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
                     .Where(text => !string.IsNullOrWhiteSpace(text)));
             }
 
-            var productId = ConnectorRequest.ParseInt(ConnectorRequest.GetString(item, "storage_id")) ?? 0;
+            var productId = ConnectorRequest.ParseInt(ConnectorRequest.GetString(item, "product_id")) ?? 0;
             var combinationId = ConnectorRequest.ParseInt(ConnectorRequest.GetString(item, "variant_id")) ?? 0;
 
             if (productId > 0)
@@ -343,12 +343,12 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
         }
 
         if (errors.Any())
-            throw new ConnectorException("PRODUCT_NOT_FOUND",
+            throw new ConnectorException(BaseLinkerDefaults.ErrorProductNotFound,
                 "Unable to map BaseLinker product(s) to the catalog: " + string.Join("; ", errors) +
                 ". Create the products (or set up a placeholder product) and retry the import.");
 
         if (!lines.Any())
-            throw new ConnectorException("INCORRECT_REQUEST", "Order has no billable products.");
+            throw new ConnectorException(BaseLinkerDefaults.ErrorBadParameters, "Order has no billable products.");
 
         return lines;
     }
@@ -376,7 +376,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
                 return Success(existingOrder.Id, $"BaseLinker order {baseLinkerId} was already imported as order {existingOrder.Id}.");
         }
 
-        var shopOrderId = ConnectorRequest.ParseInt(request.Get("shop_order_id")) ?? 0;
+        var shopOrderId = ConnectorRequest.ParseInt(request.Get("previous_order_id")) ?? 0;
         if (shopOrderId > 0)
         {
             var shopOrder = await _orderService.GetOrderByIdAsync(shopOrderId);

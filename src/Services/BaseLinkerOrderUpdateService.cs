@@ -562,14 +562,14 @@ public class BaseLinkerOrderUpdateService : IBaseLinkerOrderUpdateService
         BaseLinkerSettings settings,
         ConnectorRequest request)
     {
-        var orderIds = request.GetFirst("orders_id", "orderId", "order_id");
+        var orderIds = request.GetFirst("orders_ids", "order_ids", "orders_id", "orderId", "order_id");
         var updateType = request.Get("update_type")?.Trim().ToLowerInvariant() ?? string.Empty;
         var updateValue = request.Get("update_value")?.Trim() ?? string.Empty;
-        var courier = request.Get("courier")?.Trim() ?? string.Empty;
+        var courier = request.GetFirst("delivery_method_name", "courier") ?? string.Empty;
         var trackingUrl = request.Get("tracking_url")?.Trim() ?? string.Empty;
 
         if (updateType != UpdateTypeStatus && updateType != UpdateTypePaid && updateType != UpdateTypeDeliveryNumber)
-            throw new ConnectorException("Bad request", $"Unsupported update_type value \"{updateType}\". Supported values are: status, paid, delivery_number.");
+            throw new ConnectorException(BaseLinkerDefaults.ErrorBadParameters, $"Unsupported update_type value \"{updateType}\". Supported values are: status, paid, delivery_number.");
 
         var result = new ConnectorResult { LogType = BaseLinkerLogType.OrderUpdate, IsWrite = true };
 
@@ -588,7 +588,7 @@ public class BaseLinkerOrderUpdateService : IBaseLinkerOrderUpdateService
             .ToList();
 
         if (!orderIdList.Any())
-            throw new ConnectorException("Bad request", "An empty orders_id parameter was supplied.");
+            throw new ConnectorException(BaseLinkerDefaults.ErrorBadParameters, "An empty orders_ids parameter was supplied.");
 
         var counter = 0;
         var found = 0;
@@ -651,9 +651,9 @@ public class BaseLinkerOrderUpdateService : IBaseLinkerOrderUpdateService
         }
 
         if (found == 0)
-            throw new ConnectorException("Unknown order", $"No supplied order ({string.Join(", ", orderIdList)}) was found.");
+            throw new ConnectorException(BaseLinkerDefaults.ErrorOrderNotFound, $"No supplied order ({string.Join(", ", orderIdList)}) was found.");
 
-        result.Response = new JObject { ["count"] = counter };
+        result.Response = new JObject { ["counter"] = counter };
         result.Count = counter;
         result.OrderId = orderIdList.Count == 1 ? orderIdList[0] : 0;
         result.Summary = $"BaseLinker order update {updateType} with value \"{updateValue}\"" +
