@@ -172,6 +172,7 @@ public class BaseLinkerApiReplacement
             OrderId = ++_lastOrderId,
             SourceId = (int)sourceId,
             SourceType = sourceType,
+            // shop_order_id (and filter_shop_order_id in getOrders): the names the plugin sends; the stored docs lack them
             ShopOrderId = parameters["shop_order_id"]?.ToString() ?? string.Empty,
             DateAdd = Long(parameters["date_add"]) > 0 ? Long(parameters["date_add"]) : DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
             Total = total,
