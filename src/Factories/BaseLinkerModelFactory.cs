@@ -189,24 +189,24 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
                 model.AvailablePaymentMethods.Add(new SelectListItem(paymentMethod.PluginDescriptor.FriendlyName, paymentMethod.PluginDescriptor.SystemName));
             foreach (string codPaymentMethod in model.SelectedCodPaymentMethods)
                 AddSelectItemIfMissing(model.AvailablePaymentMethods, codPaymentMethod, codPaymentMethod);
-            model.AvailableAddressAttributes.Add(new SelectListItem(customValueText, string.Empty));
+            model.AvailableAddressAttributes.Add(new SelectListItem(customValueText, "0"));
             IList<AddressAttribute> source = await _addressAttributeService.GetAllAttributesAsync();
             foreach (AddressAttribute addressAttribute in source)
                 model.AvailableAddressAttributes.Add(new SelectListItem(addressAttribute.Name, addressAttribute.Id.ToString(CultureInfo.InvariantCulture)));
             string str1 = settings.NipAddressAttributeId.ToString(CultureInfo.InvariantCulture);
             string text = settings.NipAddressAttributeId.ToString(CultureInfo.InvariantCulture);
             AddSelectItemIfMissing(model.AvailableAddressAttributes, str1, text);
-            model.AvailableLanguages.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.NoLanguage"), string.Empty));
+            model.AvailableLanguages.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.NoLanguage"), "0"));
             IList<Nop.Core.Domain.Localization.Language> allLanguagesAsync = await _languageService.GetAllLanguagesAsync(true);
             foreach (Nop.Core.Domain.Localization.Language current in allLanguagesAsync)
                 model.AvailableLanguages.Add(new SelectListItem(current.Name, current.Id.ToString(CultureInfo.InvariantCulture)));
-            model.AvailableWarehouses.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.NoWarehouse"), string.Empty));
+            model.AvailableWarehouses.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.NoWarehouse"), "0"));
             IList<Nop.Core.Domain.Shipping.Warehouse> allWarehousesAsync = await _warehouseService.GetAllWarehousesAsync();
             foreach (Nop.Core.Domain.Shipping.Warehouse current in allWarehousesAsync)
                 model.AvailableWarehouses.Add(new SelectListItem(current.Name, current.Id.ToString(CultureInfo.InvariantCulture)));
             List<string> stringList = new List<string>();
-            model.AvailableShops.Add(new SelectListItem(customValueText, string.Empty));
-            model.AvailableBaseLinkerStatuses.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.NoStatus"), string.Empty));
+            model.AvailableShops.Add(new SelectListItem(customValueText, "0"));
+            model.AvailableBaseLinkerStatuses.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.NoStatus"), "0"));
             if (model.HasApiToken)
             {
                 (IDictionary<int, string> Shops, string Error) tuple = await _apiService.GetShopSourcesAsync(settings);
