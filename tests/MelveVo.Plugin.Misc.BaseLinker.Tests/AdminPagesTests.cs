@@ -62,13 +62,6 @@ public class AdminPagesTests
     private static Task<bool> ExistsAsync<T>(TestHost host, System.Linq.Expressions.Expression<Func<BaseLinkerSettings, T>> setting, int storeId) =>
         host.RunAsync(services => services.GetRequiredService<ISettingService>().SettingExistsAsync(new BaseLinkerSettings(), setting, storeId));
 
-    private static Task ChangeSettingsAsync(TestHost host, Action<BaseLinkerSettings> change) => host.RunAsync(async services =>
-    {
-        var settingService = services.GetRequiredService<ISettingService>();
-        var settings = await settingService.LoadSettingAsync<BaseLinkerSettings>();
-        change(settings);
-        await settingService.SaveSettingAsync(settings);
-    });
 
     private static Task AddStoreAsync(TestHost host) => host.RunAsync(services =>
         services.GetRequiredService<IRepository<Store>>().InsertAsync(new Store { Name = "Second", Url = "http://second.example/", DefaultLanguageId = 1 }));
@@ -77,7 +70,7 @@ public class AdminPagesTests
     public async Task Configure_page_shows_api_lists_last_call_queue_counts_shared_password_and_licence()
     {
         await using var host = await TestHost.StartAsync(licensed: true);
-        await ChangeSettingsAsync(host, settings => (settings.ApiToken, settings.CommunicationPassword) = (Token, "secret"));
+        await host.ChangeSettingsAsync<BaseLinkerSettings>(settings => (settings.ApiToken, settings.CommunicationPassword) = (Token, "secret"));
         await AddStoreAsync(host);
         await host.RunAsync(async services =>
         {
@@ -178,7 +171,7 @@ public class AdminPagesTests
     public async Task Debug_log_is_written_only_with_show_debug_info_then_downloaded_and_cleared()
     {
         await using var host = await TestHost.StartAsync(licensed: true);
-        await ChangeSettingsAsync(host, settings => settings.ApiToken = Token);
+        await host.ChangeSettingsAsync<BaseLinkerSettings>(settings => settings.ApiToken = Token);
         await host.Client.PostAsync(Settings + "ClearLogFile", null);
         var page = await host.Client.GetStringAsync(ConfigureUrl);
 
@@ -255,7 +248,7 @@ public class AdminPagesTests
         Assert.Contains("Allegro  buyer1", card);
 
         Assert.Contains("BaseLinker has not taken this order yet.", await host.Client.GetStringAsync($"/Admin/Order/Edit/{unlinked}"));
-        await ChangeSettingsAsync(host, settings => settings.Enabled = false);
+        await host.ChangeSettingsAsync<BaseLinkerSettings>(settings => settings.Enabled = false);
         Assert.DoesNotContain("baselinker-card", await host.Client.GetStringAsync($"/Admin/Order/Edit/{unlinked}"));
         Assert.Contains("The integration is disabled for this store.", await host.Client.GetStringAsync($"/Admin/Order/Edit/{imported}"));
     }

@@ -20,12 +20,9 @@ public class CatalogConnectorTests
     /// <summary>Shirt: by attributes (Red, Blue), 23% tax. Cap: two warehouses, 8% tax. Mug: own stock 0, tax exempt.</summary>
     private record Catalog(int Shirt, int Red, int Blue, int Cap, int North, int South, int Mug, int Clothes, int Shirts, int Picture);
 
-    private static Task<T> AddAsync<T>(IServiceProvider services, T entity) where T : BaseEntity =>
-        services.GetRequiredService<IRepository<T>>().InsertAsync(entity).ContinueWith(_ => entity);
-
     private static Task<Catalog> SeedAsync(TestHost host) => host.RunAsync(async services =>
     {
-        Task<T> Add<T>(T entity) where T : BaseEntity => AddAsync(services, entity);
+        Task<T> Add<T>(T entity) where T : BaseEntity => TestHost.InsertAsync(services, entity);
         await Add(new TaxRate { TaxCategoryId = 1, Percentage = 23 });
         await Add(new TaxRate { TaxCategoryId = 2, Percentage = 8 });
         var clothes = await Add(new Category { Name = "Clothes", Published = true });
@@ -72,14 +69,6 @@ public class CatalogConnectorTests
         return JToken.Parse(ConnectorJson.Serialize(result.Response));
     });
 
-    private static Task SaveAsync<T>(TestHost host, Action<T> change) where T : ISettings, new() => host.RunAsync(async services =>
-    {
-        var settingService = services.GetRequiredService<ISettingService>();
-        var settings = await settingService.LoadSettingAsync<T>();
-        change(settings);
-        await settingService.SaveSettingAsync(settings);
-    });
-
     private static Task<T> GetAsync<T>(TestHost host, int id) where T : BaseEntity =>
         host.RunAsync(services => services.GetRequiredService<IRepository<T>>().GetByIdAsync(id));
 
@@ -101,7 +90,7 @@ public class CatalogConnectorTests
     public async Task SupportedMethods_lists_the_catalog_actions_the_settings_offer()
     {
         await using var host = await TestHost.StartAsync(licensed: true);
-        await SaveAsync<BaseLinkerSettings>(host, settings => settings.AllowPriceUpdate = false);
+        await host.ChangeSettingsAsync<BaseLinkerSettings>(settings => settings.AllowPriceUpdate = false);
 
         var methods = (await CallAsync(host, "SupportedMethods")).Values<string>().ToList();
         Assert.Subset(methods.ToHashSet(), new HashSet<string> { "FileVersion", "ProductsCategories", "ProductsList", "ProductsData", "ProductsPrices", "ProductsQuantity", "ProductsQuantityUpdate" });
@@ -213,7 +202,7 @@ public class CatalogConnectorTests
         Assert.Equal(4, (await GetAsync<ProductWarehouseInventory>(host, c.South)).StockQuantity);
 
         // ... or of the configured warehouse only
-        await SaveAsync<BaseLinkerSettings>(host, settings => settings.StockWarehouseId = 2);
+        await host.ChangeSettingsAsync<BaseLinkerSettings>(settings => settings.StockWarehouseId = 2);
         await Update(c.Cap, 0, "set", 1);
         Assert.Equal(1, (await GetAsync<ProductWarehouseInventory>(host, c.South)).StockQuantity);
         Assert.Equal(12, (await GetAsync<ProductWarehouseInventory>(host, c.North)).StockQuantity);
@@ -236,7 +225,7 @@ public class CatalogConnectorTests
         Assert.Equal(20m, (await GetAsync<Product>(host, c.Mug)).Price);
         AssertJson($"{{'{c.Shirt}':{{'0':123.0,'{c.Red}':61.5,'{c.Blue}':98.4}},'{c.Cap}':{{'0':108.0}},'{c.Mug}':{{'0':20.0}}}}", await CallAsync(host, "ProductsPrices"));
 
-        await SaveAsync<TaxSettings>(host, settings => settings.PricesIncludeTax = true);
+        await host.ChangeSettingsAsync<TaxSettings>(settings => settings.PricesIncludeTax = true);
         await Update(c.Cap, 0, 54m);
         Assert.Equal(54m, (await GetAsync<Product>(host, c.Cap)).Price);
         AssertJson($"{{'{c.Shirt}':{{'0':100.0,'{c.Red}':50.0,'{c.Blue}':80.0}},'{c.Cap}':{{'0':54.0}},'{c.Mug}':{{'0':20.0}}}}", await CallAsync(host, "ProductsPrices"));

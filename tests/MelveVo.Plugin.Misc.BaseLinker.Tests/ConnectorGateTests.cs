@@ -15,14 +15,8 @@ public class ConnectorGateTests
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 
-    private static Task SetAsync(TestHost host, Action<BaseLinkerSettings> change) => host.RunAsync(async services =>
-    {
-        var settingService = services.GetRequiredService<ISettingService>();
-        var settings = await settingService.LoadSettingAsync<BaseLinkerSettings>();
-        settings.CommunicationPassword = "secret";
-        change(settings);
-        await settingService.SaveSettingAsync(settings);
-    });
+    private static Task SetAsync(TestHost host, Action<BaseLinkerSettings> change) =>
+        host.ChangeSettingsAsync<BaseLinkerSettings>(settings => { settings.CommunicationPassword = "secret"; change(settings); });
 
     // the test server gives no client address: every call counts against the same (empty) IP
     private static Task ResetFailuresAsync(TestHost host) =>

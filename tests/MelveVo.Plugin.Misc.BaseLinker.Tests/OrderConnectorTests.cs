@@ -35,13 +35,7 @@ public class OrderConnectorTests
     private static async Task<JToken> JsonAsync(IServiceProvider services, BaseLinkerSettings settings, params (string Key, string Value)[] fields) =>
         JToken.Parse(ConnectorJson.Serialize((await RunAsync(services, settings, fields)).Response));
 
-    private static async Task<T> InsertAsync<T>(IServiceProvider services, T entity) where T : Nop.Core.BaseEntity
-    {
-        await services.GetRequiredService<IRepository<T>>().InsertAsync(entity);
-        return entity;
-    }
-
-    private static Task<Product> ProductAsync(IServiceProvider services, string sku = "SH-1") => InsertAsync(services, new Product
+    private static Task<Product> ProductAsync(IServiceProvider services, string sku = "SH-1") => TestHost.InsertAsync(services, new Product
     {
         ProductType = ProductType.SimpleProduct, Name = "Shirt", Sku = sku, Price = 50, IsShipEnabled = true, Published = true,
         CreatedOnUtc = DateTime.UtcNow, UpdatedOnUtc = DateTime.UtcNow
@@ -50,8 +44,8 @@ public class OrderConnectorTests
     /// <summary>An order of 2 x 61.50 (net 50, 23 %) plus 12.30 shipping, paid, processing.</summary>
     private static async Task<Order> OrderAsync(IServiceProvider services, Action<Order> change = null)
     {
-        var country = await InsertAsync(services, new Country { Name = "Poland", TwoLetterIsoCode = "PL" });
-        var address = await InsertAsync(services, new Address
+        var country = await TestHost.InsertAsync(services, new Country { Name = "Poland", TwoLetterIsoCode = "PL" });
+        var address = await TestHost.InsertAsync(services, new Address
         {
             FirstName = "Jan", LastName = "Kowalski", Company = "ACME", CountryId = country.Id, City = "Krakow", Address1 = "Rynek 1",
             ZipPostalCode = "30-001", PhoneNumber = "500600700", Email = "jan@example.com", CreatedOnUtc = DateTime.UtcNow
@@ -65,8 +59,8 @@ public class OrderConnectorTests
             OrderShippingInclTax = 12.30m, OrderShippingExclTax = 10m, TaxRates = "23:25.30;", OrderTotal = 135.30m, CreatedOnUtc = DateTime.UtcNow
         };
         change?.Invoke(order);
-        await InsertAsync(services, order);
-        await InsertAsync(services, new OrderItem
+        await TestHost.InsertAsync(services, order);
+        await TestHost.InsertAsync(services, new OrderItem
         {
             OrderItemGuid = Guid.NewGuid(), OrderId = order.Id, ProductId = product.Id, Quantity = 2, UnitPriceInclTax = 61.5m,
             UnitPriceExclTax = 50, PriceInclTax = 123, PriceExclTax = 100, ItemWeight = 0.5m
@@ -118,7 +112,7 @@ public class OrderConnectorTests
             var cod = await OrderAsync(services, o => { o.PaymentStatus = PaymentStatus.Pending; o.PaymentMethodSystemName = "Payments.CashOnDelivery"; });
             await OrderAsync(services, o => o.OrderStatus = OrderStatus.Cancelled);
             var imported = await OrderAsync(services);
-            await InsertAsync(services, new BaseLinkerOrderLink { OrderId = imported.Id, StoreId = 1, Direction = OrderLinkDirection.Imported, BaseLinkerOrderId = 77, CreatedOnUtc = DateTime.UtcNow });
+            await TestHost.InsertAsync(services, new BaseLinkerOrderLink { OrderId = imported.Id, StoreId = 1, Direction = OrderLinkDirection.Imported, BaseLinkerOrderId = 77, CreatedOnUtc = DateTime.UtcNow });
             var old = await OrderAsync(services, o => o.CreatedOnUtc = DateTime.UtcNow.AddDays(-10));
             await OrderAsync(services, o => o.CreatedOnUtc = DateTime.UtcNow.AddDays(-40));
             var otherStore = await OrderAsync(services, o => o.StoreId = 2);
@@ -240,9 +234,9 @@ public class OrderConnectorTests
         var (order, shipment) = await host.RunAsync(async services =>
         {
             var order = await OrderAsync(services);
-            var shipment = await InsertAsync(services, new Shipment { OrderId = order.Id, CreatedOnUtc = DateTime.UtcNow });
+            var shipment = await TestHost.InsertAsync(services, new Shipment { OrderId = order.Id, CreatedOnUtc = DateTime.UtcNow });
             var item = (await services.GetRequiredService<IRepository<OrderItem>>().Table.Where(i => i.OrderId == order.Id).ToListAsync())[0];
-            await InsertAsync(services, new ShipmentItem { ShipmentId = shipment.Id, OrderItemId = item.Id, Quantity = 2 });
+            await TestHost.InsertAsync(services, new ShipmentItem { ShipmentId = shipment.Id, OrderItemId = item.Id, Quantity = 2 });
             return (order, shipment);
         });
 
@@ -303,7 +297,7 @@ public class OrderConnectorTests
         {
             var product = await ProductAsync(services);
             var placeholder = await ProductAsync(services, "PLACEHOLDER");
-            var red = await InsertAsync(services, new ProductAttributeCombination { ProductId = product.Id, Sku = "SH-1-RED", AttributesXml = "<Attributes><ProductAttribute ID=\"1\" /></Attributes>" });
+            var red = await TestHost.InsertAsync(services, new ProductAttributeCombination { ProductId = product.Id, Sku = "SH-1-RED", AttributesXml = "<Attributes><ProductAttribute ID=\"1\" /></Attributes>" });
             var settings = await SettingsAsync(services);
             var items = services.GetRequiredService<IRepository<OrderItem>>();
             async Task<OrderItem> AddAsync(long id, string line)
@@ -343,7 +337,7 @@ public class OrderConnectorTests
         await using var host = await TestHost.StartAsync(licensed: true);
         await host.RunAsync(async services =>
         {
-            await InsertAsync(services, new ShippingMethod { Name = "Pickup" });
+            await TestHost.InsertAsync(services, new ShippingMethod { Name = "Pickup" });
             await OrderAsync(services);
             var json = (JObject)await JsonAsync(services, await SettingsAsync(services), ("action", "DeliveryMethodsList"));
             Assert.Equal(["Pickup", "Courier"], json.Properties().Select(p => (string)p.Value));

@@ -43,17 +43,14 @@ public class QueueTests
     private static async Task<TestHost> StartAsync(bool licensed = true, Action<BaseLinkerSettings> change = null)
     {
         var host = await TestHost.StartAsync(licensed);
-        await host.RunAsync(async services =>
+        await host.ChangeSettingsAsync<BaseLinkerSettings>(settings =>
         {
-            var settingService = services.GetRequiredService<ISettingService>();
-            var settings = await settingService.LoadSettingAsync<BaseLinkerSettings>();
             settings.ApiEnabled = true;
             settings.ApiToken = Token;
             settings.ShopSourceId = 1001;
             (settings.StatusIdPending, settings.StatusIdProcessing, settings.StatusIdShipped) = (101, 102, 103);
             (settings.StatusIdDelivered, settings.StatusIdComplete, settings.StatusIdCancelled) = (104, 105, 106);
             change?.Invoke(settings);
-            await settingService.SaveSettingAsync(settings);
         });
         return host;
     }

@@ -7,7 +7,10 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
+using Nop.Core;
 using Nop.Core.Caching;
+using Nop.Core.Configuration;
+using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Web;
 
@@ -59,6 +62,21 @@ public sealed class TestHost : IAsyncDisposable
     }
 
     public Task RunAsync(Func<IServiceProvider, Task> action) => RunAsync<object>(async services => { await action(services); return null; });
+
+    /// <summary>Loads the settings saved for all stores, changes and saves them.</summary>
+    public Task ChangeSettingsAsync<T>(Action<T> change) where T : ISettings, new() => RunAsync(async services =>
+    {
+        var settingService = services.GetRequiredService<ISettingService>();
+        var settings = await settingService.LoadSettingAsync<T>();
+        change(settings);
+        await settingService.SaveSettingAsync(settings);
+    });
+
+    public static async Task<T> InsertAsync<T>(IServiceProvider services, T entity) where T : BaseEntity
+    {
+        await services.GetRequiredService<IRepository<T>>().InsertAsync(entity);
+        return entity;
+    }
 
     public string Directory => _directory;
 
