@@ -153,8 +153,6 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Logger
             ["Admin.MelveVo.Plugin.Misc.BaseLinker.Card.Preview"] = "Export preview",
             ["Admin.MelveVo.Plugin.Misc.BaseLinker.Card.PushNow"] = "Send to BaseLinker now",
             ["BaseLinker.Logs.ClearedSuccessfully"] = "The log has been cleared.",
-            ["Admin.Common.Store.All"] = "All",
-            ["Admin.Common.TaskSuccessfullyProcessed"] = "The task has been processed successfully.",
 
             // messages
             ["Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved"] = "The configuration has been saved.",

@@ -1,5 +1,6 @@
-// Stand-in: in-memory replacement of BaseLinker's API server (BaseLinkerDefaults.ApiUrl), answering in-process
-// the API methods the plugin calls. Every answer comes from the state built by the calls; nothing is canned.
+// Stand-in: replacement of BaseLinker's API server (BaseLinkerDefaults.ApiUrl), answering in-process the API methods
+// the plugin calls. Every answer comes from the state built by the calls, kept in a file so that a restart goes on
+// from where it stopped; nothing is canned.
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -33,7 +34,7 @@ public class BaseLinkerApiOrder
 public record BaseLinkerApiPackage(long PackageId, string CourierCode, string PackageNumber, long PickupDate);
 
 /// <summary>
-/// In-memory replacement of BaseLinker's API (register as singleton).
+/// Replacement of BaseLinker's API (register as singleton); its orders and next ids live in <c>_stateFile</c>.
 /// </summary>
 public class BaseLinkerApiReplacement
 {
@@ -48,10 +49,17 @@ public class BaseLinkerApiReplacement
     private readonly string _token;
     private readonly Dictionary<string, Dictionary<string, string>> _sources;
     private readonly List<ApiOrderStatus> _statuses;
-    private readonly Dictionary<long, BaseLinkerApiOrder> _orders = new();
+    private readonly string _stateFile;
     private readonly object _lock = new();
-    private long _lastOrderId;
-    private long _lastPackageId;
+    private readonly State _state;
+
+    /// <summary>What the replacement keeps over a restart.</summary>
+    private class State
+    {
+        public Dictionary<long, BaseLinkerApiOrder> Orders { get; } = new();
+        public long LastOrderId { get; set; }
+        public long LastPackageId { get; set; }
+    }
 
     #endregion
 
@@ -60,8 +68,11 @@ public class BaseLinkerApiReplacement
     /// <param name="token">API token the requests must carry in X-BLToken.</param>
     /// <param name="sources">Order sources: source type (e.g. "shop", "personal") → source id → name.</param>
     /// <param name="statuses">Order statuses of the account.</param>
-    public BaseLinkerApiReplacement(string token, IDictionary<string, IDictionary<string, string>> sources, IEnumerable<ApiOrderStatus> statuses)
+    /// <param name="stateFile">The JSON file that keeps the orders and the next ids; read here if it exists.</param>
+    public BaseLinkerApiReplacement(string token, IDictionary<string, IDictionary<string, string>> sources, IEnumerable<ApiOrderStatus> statuses, string stateFile)
     {
+        _stateFile = stateFile;
+        _state = File.Exists(stateFile) ? JsonConvert.DeserializeObject<State>(File.ReadAllText(stateFile), ParseSettings) : new State();
         _token = token;
         _sources = (sources ?? new Dictionary<string, IDictionary<string, string>>())
             .ToDictionary(group => group.Key, group => new Dictionary<string, string>(group.Value ?? new Dictionary<string, string>()));
@@ -75,7 +86,7 @@ public class BaseLinkerApiReplacement
     /// <summary>Orders created by addOrder, oldest first (a snapshot of the list).</summary>
     public IReadOnlyCollection<BaseLinkerApiOrder> Orders
     {
-        get { lock (_lock) return _orders.Values.OrderBy(order => order.OrderId).ToList(); }
+        get { lock (_lock) return _state.Orders.Values.OrderBy(order => order.OrderId).ToList(); }
     }
 
     #endregion
@@ -134,7 +145,7 @@ public class BaseLinkerApiReplacement
             var parameters = JsonConvert.DeserializeObject<JObject>(form.GetValueOrDefault("parameters") ?? "{}", ParseSettings) ?? new JObject();
             lock (_lock)
             {
-                return form.GetValueOrDefault("method") switch
+                var answer = form.GetValueOrDefault("method") switch
                 {
                     BaseLinkerApiMethods.GetOrderSources => Success(new JObject { ["sources"] = JObject.FromObject(_sources) }),
                     BaseLinkerApiMethods.GetOrderStatusList => Success(new JObject { ["statuses"] = JArray.FromObject(_statuses) }),
@@ -144,6 +155,8 @@ public class BaseLinkerApiReplacement
                         => ChangeOrder(form["method"], parameters),
                     var method => Error("ERROR_UNKNOWN_METHOD", $"An unknown method: {method}")
                 };
+                File.WriteAllText(_stateFile, JsonConvert.SerializeObject(_state));
+                return answer;
             }
         }
         catch (Exception exception) when (exception is JsonException or FormatException or InvalidCastException or OverflowException or ArgumentException)
@@ -169,7 +182,7 @@ public class BaseLinkerApiReplacement
 
         var order = new BaseLinkerApiOrder
         {
-            OrderId = ++_lastOrderId,
+            OrderId = ++_state.LastOrderId,
             SourceId = (int)sourceId,
             SourceType = sourceType,
             // shop_order_id (and filter_shop_order_id in getOrders): the names the plugin sends; the stored docs lack them
@@ -180,7 +193,7 @@ public class BaseLinkerApiReplacement
             StatusId = statusId > 0 ? statusId : _statuses.FirstOrDefault()?.Id ?? 0,
             PaymentDone = paid ? total : 0
         };
-        _orders.Add(order.OrderId, order);
+        _state.Orders.Add(order.OrderId, order);
 
         return Success(new JObject { ["order_id"] = order.OrderId });
     }
@@ -193,7 +206,7 @@ public class BaseLinkerApiReplacement
         var shopOrderId = parameters["filter_shop_order_id"]?.ToString();
         var dateFrom = Long(parameters["date_confirmed_from"]);
 
-        var orders = _orders.Values
+        var orders = _state.Orders.Values
             .Where(order => orderId <= 0 || order.OrderId == orderId)
             .Where(order => string.IsNullOrEmpty(sourceType) || order.SourceType == sourceType)
             .Where(order => sourceId <= 0 || order.SourceId == sourceId)
@@ -225,7 +238,7 @@ public class BaseLinkerApiReplacement
     private HttpResponseMessage ChangeOrder(string method, JObject parameters)
     {
         var orderId = Long(parameters["order_id"]);
-        if (!_orders.TryGetValue(orderId, out var order))
+        if (!_state.Orders.TryGetValue(orderId, out var order))
             return Error("ERROR_ORDER_NOT_FOUND", $"Order {orderId} does not exist");
 
         var answer = new JObject();
@@ -247,7 +260,7 @@ public class BaseLinkerApiReplacement
                 var number = parameters["package_number"]?.ToString();
                 if (string.IsNullOrWhiteSpace(courier) || string.IsNullOrWhiteSpace(number))
                     return Error("ERROR_PARAMETERS", "courier_code and package_number are required");
-                var package = new BaseLinkerApiPackage(++_lastPackageId, courier, number, Long(parameters["pickup_date"]));
+                var package = new BaseLinkerApiPackage(++_state.LastPackageId, courier, number, Long(parameters["pickup_date"]));
                 order.Packages.Add(package);
                 answer["package_id"] = package.PackageId;
                 answer["package_number"] = package.PackageNumber;

@@ -94,11 +94,12 @@ public static class NopHost
 
         // outside servers answered in-process: no request leaves the machine
         services.AddHttpClient();
-        services.AddSingleton(_ => new BaseLinkerApiReplacement(configuration["BaseLinkerApi:Token"],
+        services.AddSingleton(serviceProvider => new BaseLinkerApiReplacement(configuration["BaseLinkerApi:Token"],
             configuration.GetSection("BaseLinkerApi:OrderSources").GetChildren().ToDictionary(group => group.Key,
                 group => (IDictionary<string, string>)group.GetChildren().ToDictionary(source => source.Key, source => source.Value)),
             configuration.GetSection("BaseLinkerApi:OrderStatuses").GetChildren()
-                .Select(status => new MelveVo.Plugin.Misc.BaseLinker.Api.ApiOrderStatus { Id = int.Parse(status.Key), Name = status.Value })));
+                .Select(status => new MelveVo.Plugin.Misc.BaseLinker.Api.ApiOrderStatus { Id = int.Parse(status.Key), Name = status.Value }),
+            DataFile(serviceProvider, "baselinker-api.json")));
         services.AddSingleton<LicenseServerStandIn>();
         services.AddTransient<OutsideServersHandler>();
         services.ConfigureHttpClientDefaults(client => client.AddHttpMessageHandler<OutsideServersHandler>());
@@ -129,7 +130,7 @@ public static class NopHost
         return task.GetType().GetProperty("Result")!.GetValue(task);
     }
 
-    /// <summary>First start: the tables, the seed data and the plugin's installation; later starts update the plugin when its version changed.</summary>
+    /// <summary>First start: the tables, the seed data and the plugin's installation; later starts update the installed plugin when its version changed.</summary>
     private static async Task StartAsync(IServiceProvider services, IConfiguration configuration, ICollection<string> urls)
     {
         using var scope = services.CreateScope();
@@ -138,7 +139,8 @@ public static class NopHost
             .Where(type => typeof(BaseEntity).IsAssignableFrom(type) && !type.IsAbstract));
 
         var stores = provider.GetRequiredService<IRepository<Store>>();
-        if (!stores.Table.Any())
+        var firstStart = !stores.Table.Any();
+        if (firstStart)
         {
             var url = configuration["Store:Url"];
             if (string.IsNullOrEmpty(url))
@@ -146,6 +148,12 @@ public static class NopHost
             var language = new Language { Name = "English", LanguageCulture = "en-US", Published = true, DisplayOrder = 1 };
             await provider.GetRequiredService<IRepository<Language>>().InsertAsync(language);
             await stores.InsertAsync(new Store { Name = configuration["Store:Name"], Url = url.TrimEnd('/') + "/", DefaultLanguageId = language.Id });
+            // nopCommerce's own texts that the plugin reads
+            await provider.GetRequiredService<Nop.Services.Localization.ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+            {
+                ["Admin.Common.Store.All"] = "All",
+                ["Admin.Common.TaskSuccessfullyProcessed"] = "The task has been processed successfully."
+            });
             var currency = new Currency { Name = "Polish zloty", CurrencyCode = "PLN", Rate = 1 };
             await provider.GetRequiredService<IRepository<Currency>>().InsertAsync(currency);
             await provider.GetRequiredService<ISettingService>().SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = currency.Id });
@@ -163,7 +171,10 @@ public static class NopHost
         var descriptor = provider.GetRequiredService<PluginDescriptor>();
         var installed = ReadInstalledPlugins(provider);
         if (!installed.TryGetValue(descriptor.SystemName, out var installedVersion))
-            await InstallPluginAsync(services);
+        {
+            if (firstStart)
+                await InstallPluginAsync(services);
+        }
         else
         {
             descriptor.Installed = true;
@@ -175,9 +186,12 @@ public static class NopHost
         }
     }
 
-    /// <summary>The installed plugins and their versions, kept beside the SQLite file.</summary>
-    private static string InstalledPluginsFile(IServiceProvider provider) => Path.Combine(Path.GetDirectoryName(
-        new SqliteConnectionStringBuilder(provider.GetRequiredService<DataSettings>().ConnectionString).DataSource)!, "plugins.json");
+    /// <summary>A file kept beside the SQLite file.</summary>
+    private static string DataFile(IServiceProvider provider, string name) => Path.Combine(Path.GetDirectoryName(
+        new SqliteConnectionStringBuilder(provider.GetRequiredService<DataSettings>().ConnectionString).DataSource)!, name);
+
+    /// <summary>The installed plugins and their versions.</summary>
+    private static string InstalledPluginsFile(IServiceProvider provider) => DataFile(provider, "plugins.json");
 
     private static Dictionary<string, string> ReadInstalledPlugins(IServiceProvider provider) =>
         File.Exists(InstalledPluginsFile(provider))

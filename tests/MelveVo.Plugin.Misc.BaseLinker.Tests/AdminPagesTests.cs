@@ -148,12 +148,12 @@ public class AdminPagesTests
     }
 
     [Fact]
-    public async Task Restore_default_resources_puts_back_changed_and_deleted_texts()
+    public async Task Restore_default_resources_puts_back_changed_and_deleted_texts_and_leaves_the_shop_texts()
     {
         await using var host = await TestHost.StartAsync(licensed: true);
         await host.RunAsync(async services =>
         {
-            await services.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["Admin.MelveVo.Plugin.Misc.BaseLinker.Save"] = "Changed" });
+            await services.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["Admin.MelveVo.Plugin.Misc.BaseLinker.Save"] = "Changed", ["Admin.Common.Store.All"] = "Every shop" });
             await services.GetRequiredService<IRepository<LocaleStringResource>>().DeleteAsync(resource => resource.ResourceName == "admin.melvevo.plugin.misc.baselinker.testapi");
         });
         var page = await host.Client.GetStringAsync(ConfigureUrl);
@@ -165,6 +165,7 @@ public class AdminPagesTests
         Assert.Contains("<p class=\"success\">The default texts have been restored.</p>", restored);
         Assert.Contains(">Save</button>", restored);
         Assert.Contains(">Save and test the API connection</button>", restored);
+        Assert.Equal("Every shop", await host.RunAsync(services => services.GetRequiredService<ILocalizationService>().GetResourceAsync("Admin.Common.Store.All")));
     }
 
     [Fact]
@@ -254,27 +255,18 @@ public class AdminPagesTests
     }
 
     [Fact]
-    public async Task Licence_message_is_among_the_system_warnings_unless_the_licence_is_valid()
+    public async Task Licence_message_is_on_the_system_warnings_page_unless_the_licence_is_valid()
     {
         foreach (var licensed in new[] { false, true })
         {
             await using var host = await TestHost.StartAsync(licensed);
-            var warnings = await host.RunAsync(async services =>
-            {
-                var created = new SystemWarningCreatedEvent();
-                await services.GetRequiredService<IEventPublisher>().PublishAsync(created);
-                return created.SystemWarnings;
-            });
+            var page = await host.Client.GetStringAsync("/Admin/Common/Warnings");
 
             if (licensed)
-                Assert.Empty(warnings);
+                Assert.DoesNotContain(PluginLog.SystemName, page);
             else
-            {
-                var warning = Assert.Single(warnings);
-                Assert.Equal(SystemWarningLevel.CopyrightRemovalKey, warning.Level);
-                Assert.StartsWith(PluginLog.SystemName + ": ", warning.Text);
-                Assert.Contains(LicenseServerStandIn.RefusalMessage, warning.Text);
-            }
+                Assert.Contains($"<td>{SystemWarningLevel.CopyrightRemovalKey}</td><td>{PluginLog.SystemName}: ", page);
+            Assert.Equal(!licensed, page.Contains(LicenseServerStandIn.RefusalMessage));
         }
     }
 }

@@ -7,7 +7,6 @@ using Nop.Data.Mapping;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.ScheduleTasks;
-using Nop.Web;
 using LinqToDB.Data;
 
 namespace MelveVo.Plugin.Misc.BaseLinker.Tests;
@@ -18,11 +17,9 @@ public class InstallTests
         Task.FromResult(services.GetRequiredService<NopDataConnection>().Query<string>(sql).ToList());
 
     [Fact]
-    public async Task Install_creates_tables_settings_task_widget_and_resources_and_uninstall_removes_them()
+    public async Task Install_creates_tables_settings_task_widget_and_resources_and_the_plugin_list_uninstalls_and_installs_it()
     {
-        await using var host = await TestHost.StartAsync();
-
-        await host.RunAsync(async services =>
+        static Task AssertInstalledAsync(TestHost host) => host.RunAsync(async services =>
         {
             var tables = await QueryAsync(services, "SELECT name FROM sqlite_master WHERE type = 'table'");
             Assert.Subset(tables.ToHashSet(), new[] { typeof(BaseLinkerOrderLink), typeof(BaseLinkerQueueItem), typeof(BaseLinkerLog), typeof(BaseLinkerMethod) }
@@ -37,14 +34,12 @@ public class InstallTests
             Assert.Equal(IntegrationLogMode.All, settings.LogMode);
             var task = await services.GetRequiredService<IScheduleTaskService>().GetTaskByTypeAsync(BaseLinkerDefaults.TaskType);
             Assert.Equal(BaseLinkerDefaults.TaskSeconds, task.Seconds);
-            Assert.Contains(PluginLog.SystemName, services.GetRequiredService<WidgetSettings>().ActiveWidgetSystemNames);
+            Assert.Contains(PluginLog.SystemName, (await services.GetRequiredService<ISettingService>().LoadSettingAsync<WidgetSettings>()).ActiveWidgetSystemNames);
             Assert.NotEqual("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved",
                 await services.GetRequiredService<ILocalizationService>().GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved"));
         });
 
-        await NopHost.UninstallPluginAsync(host.App.Services);
-
-        await host.RunAsync(async services =>
+        static Task AssertUninstalledAsync(TestHost host) => host.RunAsync(async services =>
         {
             Assert.Null(await services.GetRequiredService<IScheduleTaskService>().GetTaskByTypeAsync(BaseLinkerDefaults.TaskType));
             Assert.DoesNotContain(PluginLog.SystemName, (await services.GetRequiredService<ISettingService>().LoadSettingAsync<WidgetSettings>()).ActiveWidgetSystemNames);
@@ -54,6 +49,23 @@ public class InstallTests
             var tables = await QueryAsync(services, "SELECT name FROM sqlite_master WHERE type = 'table'");
             Assert.DoesNotContain(NameCompatibilityManager.GetTableName(typeof(BaseLinkerLog)), tables);
         });
+
+        var first = await TestHost.StartAsync();
+        await AssertInstalledAsync(first);
+        Assert.Contains("<td>Yes</td>", await first.Client.GetStringAsync("/Admin/Plugin/List"));
+
+        await first.Client.PostAsync("/Admin/Plugin/Uninstall", null);
+        await AssertUninstalledAsync(first);
+        await first.StopAsync();
+
+        // a later start leaves the uninstalled plugin alone, until Install is pressed
+        await using var second = await TestHost.StartAsync(directory: first.Directory);
+        await AssertUninstalledAsync(second);
+        Assert.Contains("<td>No</td>", await second.Client.GetStringAsync("/Admin/Plugin/List"));
+
+        await second.Client.PostAsync("/Admin/Plugin/Install", null);
+        await AssertInstalledAsync(second);
+        Assert.Contains("<td>Yes</td>", await second.Client.GetStringAsync("/Admin/Plugin/List"));
     }
 
     [Fact]

@@ -120,6 +120,25 @@ public class QueueTests
     }
 
     [Fact]
+    public async Task After_a_restart_a_push_reaches_the_BaseLinker_order_made_before_it_and_a_new_order_gets_a_new_id()
+    {
+        var first = await StartAsync();
+        var order = await CreateOrderAsync(first);
+        await AddItemAsync(first, order, QueueAction.StatusPush, "102");
+        await RunQueueAsync(first);
+        await first.StopAsync();
+
+        await using var second = await TestHost.StartAsync(licensed: true, directory: first.Directory);
+        await AddItemAsync(second, order, QueueAction.StatusPush, "105");
+        var other = await CreateOrderAsync(second);
+        await AddItemAsync(second, other, QueueAction.StatusPush, "102");
+        await RunQueueAsync(second);
+
+        Assert.Equal(new[] { (1L, order.Id.ToString(), 105), (2L, other.Id.ToString(), 102) },
+            Api(second).Orders.Select(blOrder => (blOrder.OrderId, blOrder.ShopOrderId, blOrder.StatusId)));
+    }
+
+    [Fact]
     public async Task No_push_is_queued_for_an_inbound_connector_request_or_a_switched_off_push_type()
     {
         await using var host = await StartAsync(change: settings => settings.PushPayment = false);

@@ -1,12 +1,15 @@
 // Stand-in of the nopCommerce admin pages the plugin relies on: the order page with its widget zone and order
-// actions, the store-scope selection, and a start page.
+// actions, the store-scope selection, the system warnings, the plugin list, and a start page.
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
+using Nop.Core.Events;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
 using Nop.Services.Common;
+using Nop.Services.Events;
 using Nop.Services.Orders;
+using Nop.Services.Plugins;
 using Nop.Services.Shipping;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Areas.Admin.Models.Orders;
@@ -66,5 +69,37 @@ public class SettingController(IGenericAttributeService genericAttributeService,
     {
         await genericAttributeService.SaveAttributeAsync(await workContext.GetCurrentCustomerAsync(), WebStoreContext.StoreScopeAttribute, storeid);
         return Redirect(Url.IsLocalUrl(returnUrl) ? returnUrl : "/");
+    }
+}
+
+public class CommonController(IEventPublisher eventPublisher) : BaseAdminController
+{
+    /// <summary>The system warnings: those that the SystemWarningCreatedEvent's consumers add.</summary>
+    public async Task<IActionResult> Warnings()
+    {
+        var created = new SystemWarningCreatedEvent();
+        await eventPublisher.PublishAsync(created);
+        return View(created.SystemWarnings);
+    }
+}
+
+public class PluginController(PluginDescriptor descriptor) : BaseAdminController
+{
+    public IActionResult List() => View(descriptor);
+
+    [HttpPost]
+    public async Task<IActionResult> Install()
+    {
+        if (!descriptor.Installed)
+            await NopHost.InstallPluginAsync(HttpContext.RequestServices);
+        return RedirectToAction(nameof(List));
+    }
+
+    [HttpPost]
+    public async Task<IActionResult> Uninstall()
+    {
+        if (descriptor.Installed)
+            await NopHost.UninstallPluginAsync(HttpContext.RequestServices);
+        return RedirectToAction(nameof(List));
     }
 }
