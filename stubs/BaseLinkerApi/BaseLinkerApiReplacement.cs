@@ -122,6 +122,9 @@ public class BaseLinkerApiReplacement
     private static decimal Decimal(JToken token) =>
         token == null || token.Type == JTokenType.Null || token.ToString() == string.Empty ? 0 : token.Value<decimal>();
 
+    /// <summary>Writes the state after a change.</summary>
+    private void Save() => File.WriteAllText(_stateFile, JsonConvert.SerializeObject(_state));
+
     private string SourceTypeOf(long sourceId) => _sources
         .FirstOrDefault(group => group.Value.ContainsKey(sourceId.ToString(CultureInfo.InvariantCulture))).Key;
 
@@ -145,7 +148,7 @@ public class BaseLinkerApiReplacement
             var parameters = JsonConvert.DeserializeObject<JObject>(form.GetValueOrDefault("parameters") ?? "{}", ParseSettings) ?? new JObject();
             lock (_lock)
             {
-                var answer = form.GetValueOrDefault("method") switch
+                return form.GetValueOrDefault("method") switch
                 {
                     BaseLinkerApiMethods.GetOrderSources => Success(new JObject { ["sources"] = JObject.FromObject(_sources) }),
                     BaseLinkerApiMethods.GetOrderStatusList => Success(new JObject { ["statuses"] = JArray.FromObject(_statuses) }),
@@ -155,8 +158,6 @@ public class BaseLinkerApiReplacement
                         => ChangeOrder(form["method"], parameters),
                     var method => Error("ERROR_UNKNOWN_METHOD", $"An unknown method: {method}")
                 };
-                File.WriteAllText(_stateFile, JsonConvert.SerializeObject(_state));
-                return answer;
             }
         }
         catch (Exception exception) when (exception is JsonException or FormatException or InvalidCastException or OverflowException or ArgumentException)
@@ -194,6 +195,7 @@ public class BaseLinkerApiReplacement
             PaymentDone = paid ? total : 0
         };
         _state.Orders.Add(order.OrderId, order);
+        Save();
 
         return Success(new JObject { ["order_id"] = order.OrderId });
     }
@@ -268,6 +270,7 @@ public class BaseLinkerApiReplacement
         }
 
         order.Changes.Add((method, (JObject)parameters.DeepClone()));
+        Save();
         return Success(answer);
     }
 

@@ -170,12 +170,7 @@ public static class NopHost
 
         var descriptor = provider.GetRequiredService<PluginDescriptor>();
         var installed = ReadInstalledPlugins(provider);
-        if (!installed.TryGetValue(descriptor.SystemName, out var installedVersion))
-        {
-            if (firstStart)
-                await InstallPluginAsync(services);
-        }
-        else
+        if (installed.TryGetValue(descriptor.SystemName, out var installedVersion))
         {
             descriptor.Installed = true;
             if (installedVersion != descriptor.Version)
@@ -184,6 +179,8 @@ public static class NopHost
                 WriteInstalledPlugins(provider, descriptor, true);
             }
         }
+        else if (firstStart)
+            await InstallPluginAsync(services);
     }
 
     /// <summary>A file kept beside the SQLite file.</summary>
