@@ -283,7 +283,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
     {
         if (!_primaryWeightMeasureResolved)
         {
-            _primaryWeightMeasure = await _measureService.GetMeasureWeightBySystemKeywordAsync("gram");
+            _primaryWeightMeasure = await _measureService.GetMeasureWeightBySystemKeywordAsync("kg");
             _primaryWeightMeasureResolved = true;
         }
 

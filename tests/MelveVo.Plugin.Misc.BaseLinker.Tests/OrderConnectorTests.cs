@@ -82,6 +82,10 @@ public class OrderConnectorTests
         await host.RunAsync(async services =>
         {
             var order = await OrderAsync(services);
+            var weights = services.GetRequiredService<IRepository<MeasureWeight>>();
+            var kg = await weights.Table.FirstOrDefaultAsync(measure => measure.SystemKeyword == "kg");
+            kg.Ratio = 0.45359237m; // the shop weighs in pounds
+            await weights.UpdateAsync(kg);
             var json = await JsonAsync(services, await SettingsAsync(services), ("action", "OrdersGet"), ("time_from", Unix(DateTime.UtcNow.AddHours(-1))));
 
             var item = json[order.Id.ToString()]!;
@@ -95,7 +99,7 @@ public class OrderConnectorTests
             Assert.Equal(1, (int)item["paid"]);
             Assert.Equal("20", (string)item["status_id"]);
             var line = Assert.Single(item["products"]!);
-            Assert.Equal(("SH-1", 2, 61.5m, 23m), ((string)line["sku"], (int)line["quantity"], (decimal)line["price"], (decimal)line["tax"]));
+            Assert.Equal(("SH-1", 2, 61.5m, 23m, 0.227m), ((string)line["sku"], (int)line["quantity"], (decimal)line["price"], (decimal)line["tax"], (decimal)line["weight"]));
 
             Assert.Equal(1, (await services.GetRequiredService<IBaseLinkerRecordService>().GetLinkByOrderIdAsync(order.Id)).ExportCount);
         });
