@@ -260,7 +260,7 @@ public class BaseLinkerApiClient
                 $"Network error calling BaseLinker: {httpEx.Message}",
                 apiErrorCode: null,
                 httpStatusCode: 0,
-                isTransient: false,
+                isTransient: true,
                 innerException: httpEx);
         }
 

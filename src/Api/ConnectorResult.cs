@@ -12,7 +12,8 @@ public class ConnectorResult
     public int Count { get; set; }
     public string Summary { get; set; }
     public BaseLinkerLogType? LogType { get; set; }
-    public BaseLinkerLogLevel LogLevel { get; set; } = BaseLinkerLogLevel.Success;
+    /// <summary>Level of the log entry: it only rises, so a later warning keeps an earlier error of the same request.</summary>
+    public BaseLinkerLogLevel LogLevel { get; set => field = value > field ? value : field; } = BaseLinkerLogLevel.Success;
     public IList<string> Notes { get; } = new List<string>();
     public int OrderId { get; set; }
     public bool IsWrite { get; set; }

@@ -62,6 +62,7 @@ public class BaseLinkerLogController : BaseAdminController
     private async Task PrepareSearchModelAsync(BaseLinkerLogSearchModel searchModel)
     {
         string allStoresLabel = await _localizationService.GetResourceAsync("Admin.Common.Store.All");
+        string allLabel = await _localizationService.GetResourceAsync("Admin.Common.All");
 
         searchModel.SetGridPageSize();
 
@@ -86,7 +87,7 @@ public class BaseLinkerLogController : BaseAdminController
             .ToList();
         searchModel.AvailableLogTypes.Insert(0, new SelectListItem
         {
-            Text = allStoresLabel,
+            Text = allLabel,
             Value = "0"
         });
 
@@ -96,7 +97,7 @@ public class BaseLinkerLogController : BaseAdminController
             .ToList();
         searchModel.AvailableLogLevels.Insert(0, new SelectListItem
         {
-            Text = allStoresLabel,
+            Text = allLabel,
             Value = "0"
         });
     }

@@ -411,8 +411,8 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
         public async Task<IActionResult> ReloadLists()
         {
             await _apiService.ClearCacheAsync();
+            await ReloadListsCoreAsync(await _storeContext.GetActiveStoreScopeConfigurationAsync());
 
-            _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.ListsReloaded"));
             return RedirectToConfigureView();
         }
 

@@ -156,7 +156,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Logger
 
             // messages
             ["Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved"] = "The configuration has been saved.",
-            ["Plugins.MelveVo.Plugin.Misc.BaseLinker.ListsReloaded"] = "The lists have been reloaded from BaseLinker.",
+            ["Plugins.MelveVo.Plugin.Misc.BaseLinker.ListsReloaded"] = "The lists have been reloaded from BaseLinker (order sources: {0}).",
             ["Plugins.MelveVo.Plugin.Misc.BaseLinker.ConnectionFailed"] = "Connection to BaseLinker failed: {0}",
             ["Plugins.MelveVo.Plugin.Misc.BaseLinker.SelfTestFailed"] = "The self-test failed",
             ["Plugins.MelveVo.Plugin.Misc.BaseLinker.ManualRun.AlreadyRunning"] = "The queue is already being processed.",
@@ -185,12 +185,12 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Logger
             ["MelveVo.BaseLinker.SelfTest.StepBaseLinker"] = "Connection to the BaseLinker API",
 
             // exported order lines
-            ["Order.TotalRounding"] = "Order total rounding",
+            ["Order.PaymentMethodAdditionalFee"] = "Payment method additional fee",
             ["Order.TotalDiscount"] = "Order discount",
             ["Order.TotalAdjustment"] = "Order adjustment",
             ["BaseLinker.OrderExport.ManualCorrection"] = "Manual correction",
-            ["BaseLinker.OrderExport.PaymentReceived"] = "Payment received",
-            ["BaseLinker.OrderExport.Complete"] = "Complete",
+            ["BaseLinker.OrderExport.Shipped"] = "Shipped",
+            ["BaseLinker.OrderExport.Delivered"] = "Delivered",
 
             // enums
             ["Enums.MelveVo.Plugin.Misc.BaseLinker.Domain.BaseLinkerLogType.Connector"] = "Connector",

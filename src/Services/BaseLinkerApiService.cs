@@ -412,6 +412,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
                 item.ProcessedOnUtc = null;
             }
 
+            item.LastError = null;
             item.NextAttemptOnUtc = DateTime.UtcNow;
             await _recordService.UpdateQueueItemAsync(item);
         }

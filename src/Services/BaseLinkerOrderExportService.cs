@@ -398,8 +398,8 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             result.Add(new ConnectorOrderProduct
             {
                 Id = string.Empty,
-                VariantId = "manual_correction",
-                Name = await _localizationService.GetResourceAsync("Order.TotalRounding", languageId),
+                VariantId = string.Empty,
+                Name = await _localizationService.GetResourceAsync("Order.PaymentMethodAdditionalFee", languageId),
                 Quantity = 1,
                 Price = paymentTotal,
                 Tax = orderTax,
@@ -689,8 +689,8 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
         {
             [((int)OrderStatus.Pending).ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetLocalizedEnumAsync(OrderStatus.Pending, languageId),
             [((int)OrderStatus.Processing).ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetLocalizedEnumAsync(OrderStatus.Processing, languageId),
-            [25.ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetResourceAsync("BaseLinker.OrderExport.PaymentReceived", languageId),
-            [27.ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetResourceAsync("BaseLinker.OrderExport.Complete", languageId),
+            [25.ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetResourceAsync("BaseLinker.OrderExport.Shipped", languageId),
+            [27.ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetResourceAsync("BaseLinker.OrderExport.Delivered", languageId),
             [((int)OrderStatus.Complete).ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetLocalizedEnumAsync(OrderStatus.Complete, languageId),
             [((int)OrderStatus.Cancelled).ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetLocalizedEnumAsync(OrderStatus.Cancelled, languageId)
         };

@@ -152,6 +152,7 @@ public static class NopHost
             await provider.GetRequiredService<Nop.Services.Localization.ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
             {
                 ["Admin.Common.Store.All"] = "All",
+                ["Admin.Common.All"] = "All",
                 ["Admin.Common.TaskSuccessfullyProcessed"] = "The task has been processed successfully."
             });
             var currency = new Currency { Name = "Polish zloty", CurrencyCode = "PLN", Rate = 1 };

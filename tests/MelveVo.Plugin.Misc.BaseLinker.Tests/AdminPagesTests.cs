@@ -131,7 +131,7 @@ public class AdminPagesTests
         Assert.Contains("<p class=\"error\">Connection to BaseLinker failed: ", failed);
 
         var passed = await FollowAsync(host, await PostFormAsync(host, failed, ("ApiToken", Token), ("testapi", "testapi")));
-        Assert.Contains("<p class=\"success\">The lists have been reloaded from BaseLinker.</p>", passed);
+        Assert.Contains("<p class=\"success\">The lists have been reloaded from BaseLinker (order sources: 1).</p>", passed);
         Assert.Contains("Stand-in store (1001)", passed);
         Assert.Equal(Token, await SettingAsync(host, settings => settings.ApiToken, 0));
 
