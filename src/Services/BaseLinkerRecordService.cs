@@ -177,12 +177,13 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Services
         /// <inheritdoc />
         public virtual async Task<bool> QueueAsync(int storeId, int orderId, QueueAction action, int shipmentId = 0, string payload = null)
         {
-            // Skip when an equivalent item is still waiting.
-            if (await _queueRepository.Table.AnyAsync(item => item.OrderId == orderId
+            // Skip when the last waiting item of the order and action is equivalent.
+            var lastPending = await _queueRepository.Table.Where(item => item.OrderId == orderId
                 && item.ActionId == (int)action
                 && item.ShipmentId == shipmentId
-                && item.StatusId == (int)QueueStatus.Pending
-                && item.Payload == payload))
+                && item.StatusId == (int)QueueStatus.Pending)
+                .OrderByDescending(item => item.Id).FirstOrDefaultAsync();
+            if (lastPending != null && lastPending.Payload == payload)
             {
                 return false;
             }

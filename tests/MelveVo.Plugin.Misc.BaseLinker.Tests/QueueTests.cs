@@ -117,6 +117,11 @@ public class QueueTests
             items.Select(item => (item.Action, item.Payload)));
         Assert.True(items[2].ShipmentId > 0);
         Assert.All(items, item => Assert.Equal((order.Id, QueueStatus.Pending), (item.OrderId, item.Status)));
+
+        // cancelled by mistake and set back before the queue runs: BaseLinker must end on Processing
+        await PostAsync(host, $"/Admin/Order/ChangeStatus?id={order.Id}&orderStatus={(int)OrderStatus.Cancelled}");
+        await PostAsync(host, $"/Admin/Order/ChangeStatus?id={order.Id}&orderStatus={(int)OrderStatus.Processing}");
+        Assert.Equal(["106", "102"], (await QueueAsync(host)).Skip(4).Select(item => item.Payload));
     }
 
     [Fact]
