@@ -245,7 +245,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
 
     private async Task<(string PointCode, string PointName)> ResolvePickupPointAsync(Order order, BaseLinkerSettings settings)
     {
-        var keys = (settings.PickupPointAttributeKeys ?? string.Empty).Split([';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var keys = (settings.PickupPointAttributeKeys ?? string.Empty).Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         for (var i = 0; i < keys.Length; i++)
         {

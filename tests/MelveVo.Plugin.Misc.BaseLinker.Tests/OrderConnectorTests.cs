@@ -10,6 +10,7 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
 using Nop.Data;
+using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Stores;
 
@@ -86,6 +87,7 @@ public class OrderConnectorTests
             var kg = await weights.Table.FirstOrDefaultAsync(measure => measure.SystemKeyword == "kg");
             kg.Ratio = 0.45359237m; // the shop weighs in pounds
             await weights.UpdateAsync(kg);
+            await services.GetRequiredService<IGenericAttributeService>().SaveAttributeAsync(order, "pickuplockerid", "KRA01M");
             var json = await JsonAsync(services, await SettingsAsync(services), ("action", "OrdersGet"), ("time_from", Unix(DateTime.UtcNow.AddHours(-1))));
 
             var item = json[order.Id.ToString()]!;
@@ -98,6 +100,7 @@ public class OrderConnectorTests
             Assert.Equal(12.3m, (decimal)item["delivery_price"]);
             Assert.Equal(1, (int)item["paid"]);
             Assert.Equal("20", (string)item["status_id"]);
+            Assert.Equal("KRA01M", (string)item["delivery_point_id"]);
             var line = Assert.Single(item["products"]!);
             Assert.Equal(("SH-1", 2, 61.5m, 23m, 0.227m), ((string)line["sku"], (int)line["quantity"], (decimal)line["price"], (decimal)line["tax"], (decimal)line["weight"]));
 
