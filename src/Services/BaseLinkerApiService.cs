@@ -426,7 +426,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
         var errors = processedItems
             .Where(item => (item.Status == QueueStatus.Pending || item.Status == QueueStatus.Failed) && !string.IsNullOrEmpty(item.LastError))
             .Select(item => item.LastError)
-            .Concat(result.Errors)
+            .Concat(result.Errors.Where(error => error.StartsWith($"Order {order.Id},", StringComparison.Ordinal)))
             .Distinct()
             .ToList();
 
@@ -437,7 +437,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
                 string.Join(" ", errors)));
         }
 
-        if (result.IsBusy && processedItems.Any(item => item.Status == QueueStatus.Pending))
+        if (processedItems.Any(item => item.Status == QueueStatus.Pending))
             return (false, await _localizationService.GetResourceAsync(BaseLinkerLocalization.QueueRunBusy));
 
         return (true, await _localizationService.GetResourceAsync(BaseLinkerLocalization.APIPostSuccess));
@@ -492,6 +492,8 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
                 var statusId = ConnectorRequest.ParseInt(item.Payload).GetValueOrDefault();
                 if (statusId <= 0)
                     throw new QueueProcessingException("Invalid BaseLinker status ID.");
+                if ((await _recordService.GetQueueItemsByOrderIdAsync(order.Id)).Any(other => other.Action == QueueAction.StatusPush && other.Id > item.Id && other.Status == QueueStatus.Done))
+                    throw new QueueProcessingException("A newer status was already sent.");
 
                 var request = new SetOrderStatusRequest { OrderId = baseLinkerOrderId, StatusId = statusId };
                 requestPayload = request;

@@ -251,6 +251,35 @@ public class QueueTests
     }
 
     [Fact]
+    public async Task Push_now_sends_no_status_older_than_one_sent_and_answers_for_its_own_order_only()
+    {
+        await using var host = await StartAsync();
+        var order = await CreateOrderAsync(host);
+        await AddItemAsync(host, order, QueueAction.StatusPush, "102");
+        await AddItemAsync(host, order, QueueAction.StatusPush, "105");
+        await host.RunAsync(async services =>
+        {
+            var item = services.GetRequiredService<IRepository<BaseLinkerQueueItem>>().Table.OrderBy(item => item.Id).First();
+            (item.Status, item.LastError) = (QueueStatus.Failed, "earlier error");
+            await services.GetRequiredService<IBaseLinkerRecordService>().UpdateQueueItemAsync(item);
+        });
+        await RunQueueAsync(host);
+
+        var answer = JObject.Parse(await PostAsync(host, $"/Admin/BaseLinkerOrder/PushNow?orderId={order.Id}"));
+        Assert.Contains("A newer status was already sent.", answer["message"]!.ToString());
+        Assert.Equal(105, Api(host).Orders.Single().StatusId);
+
+        // a backlog of a full batch of other orders' requests that fail is ahead of this order's push
+        var other = await CreateOrderAsync(host);
+        for (var id = 1000; id < 1000 + BaseLinkerDefaults.QueueBatchSize; id++)
+            await AddItemAsync(host, new Order { Id = id, StoreId = 1 }, QueueAction.PaymentPush);
+        await AddItemAsync(host, other, QueueAction.PaymentPush);
+
+        answer = JObject.Parse(await PostAsync(host, $"/Admin/BaseLinkerOrder/PushNow?orderId={other.Id}"));
+        Assert.Equal((false, "The queue is busy; the order will be sent shortly."), (answer["success"]!.Value<bool>(), answer["message"]!.ToString()));
+    }
+
+    [Fact]
     public async Task An_api_error_is_retried_by_the_delays_until_the_attempt_limit_then_fails()
     {
         await using var host = await StartAsync(change: settings => settings.MaxPushAttempts = 3);
