@@ -83,6 +83,14 @@ public class QueueTests
     private static Task AddItemAsync(TestHost host, Order order, QueueAction action, string payload = null, int shipmentId = 0) =>
         host.RunAsync(services => services.GetRequiredService<IBaseLinkerRecordService>().QueueAsync(order.StoreId, order.Id, action, shipmentId, payload));
 
+    /// <summary>Marks the oldest queue item as failed after its attempts.</summary>
+    private static Task FailFirstItemAsync(TestHost host) => host.RunAsync(async services =>
+    {
+        var item = services.GetRequiredService<IRepository<BaseLinkerQueueItem>>().Table.OrderBy(item => item.Id).First();
+        (item.Status, item.Attempts, item.LastError, item.NextAttemptOnUtc) = (QueueStatus.Failed, 8, "earlier error", DateTime.UtcNow.AddDays(1));
+        await services.GetRequiredService<IBaseLinkerRecordService>().UpdateQueueItemAsync(item);
+    });
+
     private static Task<BaseLinkerRunResult> RunQueueAsync(TestHost host) =>
         host.RunAsync(services => services.GetRequiredService<IBaseLinkerApiService>().ProcessQueueAsync(null, true));
 
@@ -235,12 +243,7 @@ public class QueueTests
         await using var host = await StartAsync();
         var order = await CreateOrderAsync(host);
         await AddItemAsync(host, order, QueueAction.StatusPush, "105");
-        await host.RunAsync(async services =>
-        {
-            var item = services.GetRequiredService<IRepository<BaseLinkerQueueItem>>().Table.Single();
-            (item.Status, item.Attempts, item.LastError, item.NextAttemptOnUtc) = (QueueStatus.Failed, 8, "earlier error", DateTime.UtcNow.AddDays(1));
-            await services.GetRequiredService<IBaseLinkerRecordService>().UpdateQueueItemAsync(item);
-        });
+        await FailFirstItemAsync(host);
 
         var answer = JObject.Parse(await PostAsync(host, $"/Admin/BaseLinkerOrder/PushNow?orderId={order.Id}"));
 
@@ -257,12 +260,7 @@ public class QueueTests
         var order = await CreateOrderAsync(host);
         await AddItemAsync(host, order, QueueAction.StatusPush, "102");
         await AddItemAsync(host, order, QueueAction.StatusPush, "105");
-        await host.RunAsync(async services =>
-        {
-            var item = services.GetRequiredService<IRepository<BaseLinkerQueueItem>>().Table.OrderBy(item => item.Id).First();
-            (item.Status, item.LastError) = (QueueStatus.Failed, "earlier error");
-            await services.GetRequiredService<IBaseLinkerRecordService>().UpdateQueueItemAsync(item);
-        });
+        await FailFirstItemAsync(host);
         await RunQueueAsync(host);
 
         var answer = JObject.Parse(await PostAsync(host, $"/Admin/BaseLinkerOrder/PushNow?orderId={order.Id}"));
