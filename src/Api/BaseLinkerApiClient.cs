@@ -83,7 +83,7 @@ public class BaseLinkerApiClient
             return null;
 
         lock (state.Lock)
-            return state.BlockedUntilUtc > DateTime.UtcNow ? state.BlockedUntilUtc : (DateTime?)null;
+            return state.BlockedUntilUtc > DateTime.UtcNow ? state.BlockedUntilUtc : null;
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ public class BaseLinkerApiClient
             if (state.BlockedUntilUtc > now)
                 throw new BaseLinkerApiException(
                     $"BaseLinker rate limit exceeded for this token until {state.BlockedUntilUtc:O}.",
-                    apiErrorCode: "ERROR_LIMIT",
+                    apiErrorCode: BaseLinkerApiException.RateLimitErrorCode,
                     httpStatusCode: (int)HttpStatusCode.TooManyRequests,
                     isTransient: false)
                 {
@@ -225,7 +225,7 @@ public class BaseLinkerApiClient
         });
         request.Headers.TryAddWithoutValidation("X-BLToken", token.Trim());
 
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(BaseLinkerDefaults.ApiTimeoutSeconds));
         var stopwatch = Stopwatch.StartNew();
 
         string responseContent;
@@ -246,7 +246,7 @@ public class BaseLinkerApiClient
                     $"[BL.API.{method}] TIMEOUT elapsedMs={stopwatch.ElapsedMilliseconds}{Environment.NewLine}request={json}");
             }
             throw new BaseLinkerApiException(
-                $"API call '{method}' did not receive a response within {30} s.",
+                $"API call '{method}' did not receive a response within {BaseLinkerDefaults.ApiTimeoutSeconds} s.",
                 apiErrorCode: null,
                 httpStatusCode: 0,
                 isTransient: true,
@@ -317,8 +317,7 @@ public class BaseLinkerApiClient
                 isTransient: false);
         }
 
-        var result = JsonConvert.DeserializeObject<TResponse>(responseContent, SerializerSettings);
-        return result;
+        return JsonConvert.DeserializeObject<TResponse>(responseContent, SerializerSettings);
     }
 
     #endregion

@@ -5,6 +5,10 @@ using MelveVo.Plugin.Misc.BaseLinker.Services;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
 using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Stores;
 using Nop.Services;
 using Nop.Services.Attributes;
 using Nop.Services.Configuration;
@@ -32,10 +36,9 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
         private readonly IStoreContext _storeContext;
         private readonly IStoreService _storeService;
         private readonly IWarehouseService _warehouseService;
-        private readonly TestDataPlugin _verificationService;
+        private readonly TestDataPlugin _license;
         public BaseLinkerModelFactory(
-          IAttributeService<AddressAttribute,
-          AddressAttributeValue> addressAttributeService,
+          IAttributeService<AddressAttribute, AddressAttributeValue> addressAttributeService,
           IBaseLinkerApiService apiService,
           IBaseLinkerConnectorService connectorService,
           IBaseLinkerLogService logService,
@@ -48,7 +51,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
           IStoreContext storeContext,
           IStoreService storeService,
           IWarehouseService warehouseService,
-          TestDataPlugin vsn)
+          TestDataPlugin license)
         {
             _addressAttributeService = addressAttributeService;
             _apiService = apiService;
@@ -63,57 +66,56 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
             _storeContext = storeContext;
             _storeService = storeService;
             _warehouseService = warehouseService;
-            _verificationService = vsn;
+            _license = license;
         }
 
         private static async Task<IList<SelectListItem>> ToSelectListItemsAsync<TEnum>(TEnum value)
           where TEnum : struct, Enum
         {
-            return (await value.ToSelectListAsync(false)).Select<SelectListItem, SelectListItem>(item => new SelectListItem(item.Text, item.Value))
-              .ToList<SelectListItem>();
+            return (await value.ToSelectListAsync(false)).Select(item => new SelectListItem(item.Text, item.Value))
+              .ToList();
         }
 
         private static void AddSelectItemIfMissing(IList<SelectListItem> list, string? value, string text)
         {
-            string? str2 = value;
-            if (string.IsNullOrWhiteSpace(str2) || str2 == "Select" || list.Any<SelectListItem>(item => string.Equals(item.Value, str2, StringComparison.InvariantCultureIgnoreCase)))
+            if (string.IsNullOrWhiteSpace(value) || value == "Select" || list.Any(item => string.Equals(item.Value, value, StringComparison.InvariantCultureIgnoreCase)))
                 return;
-            list.Add(new SelectListItem(text, str2));
+            list.Add(new SelectListItem(text, value));
         }
 
-        private static string GetStoreRootUrl(Nop.Core.Domain.Stores.Store? store)
+        private static string GetStoreRootUrl(Store? store)
         {
-            string str = store?.Url ?? string.Empty;
-            return !str.EndsWith('/') ? str + "/" : str;
+            string url = store?.Url ?? string.Empty;
+            return !url.EndsWith('/') ? url + "/" : url;
         }
 
         public virtual async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope)
         {
             BaseLinkerSettings settings = await _settingService.LoadSettingAsync<BaseLinkerSettings>(storeScope);
             BaseLinkerSettings effectiveSettings = storeScope <= 0 ? settings : await _settingService.LoadSettingAsync<BaseLinkerSettings>(0);
-            Nop.Core.Domain.Stores.Store targetStore = storeScope <= 0 ? await _storeContext.GetCurrentStoreAsync() : await _storeService.GetStoreByIdAsync(storeScope);
+            Store targetStore = storeScope <= 0 ? await _storeContext.GetCurrentStoreAsync() : await _storeService.GetStoreByIdAsync(storeScope);
             string storeRootUrl = GetStoreRootUrl(targetStore);
-            IList<Nop.Core.Domain.Stores.Store> stores = await _storeService.GetAllStoresAsync();
+            IList<Store> stores = await _storeService.GetAllStoresAsync();
             string customValueText = await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.Custom");
             ConfigurationModel model = new ConfigurationModel()
             {
                 ActiveStoreScopeConfiguration = storeScope,
                 Enabled = settings.Enabled,
-                ConnectorUrl = (storeRootUrl + BaseLinkerDefaults.ConnectorPath),
-                ConnectorPhpUrl = (storeRootUrl + BaseLinkerDefaults.ConnectorPhpPath),
+                ConnectorUrl = storeRootUrl + BaseLinkerDefaults.ConnectorPath,
+                ConnectorPhpUrl = storeRootUrl + BaseLinkerDefaults.ConnectorPhpPath,
                 HasPassword = !string.IsNullOrWhiteSpace(settings.CommunicationPassword),
                 ExportOrdersOfAllStores = settings.ExportOrdersOfAllStores,
                 TestMode = settings.TestMode,
                 OfferOrders = settings.OfferOrders,
-                SelectedExportOrderStatusIds = Services.BaseLinkerOrderExportService.SplitList(settings.ExportOrderStatusIds).Select<string, int>(value => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int result) ? result : 0).Where<int>(id => id > 0).ToList<int>(),
+                SelectedExportOrderStatusIds = Services.BaseLinkerOrderExportService.SplitList(settings.ExportOrderStatusIds).Select(value => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int result) ? result : 0).Where(id => id > 0).ToList(),
                 ExportFromDateUtc = settings.ExportFromDateUtc,
                 TreatCodAsPaid = settings.TreatCodAsPaid,
                 SelectedCodPaymentMethods = Services.BaseLinkerOrderExportService.SplitList(settings.CodPaymentMethodSystemNames),
                 ExcludeBaseLinkerOrders = settings.ExcludeBaseLinkerOrders,
                 ExportAmountsInOrderCurrency = settings.ExportAmountsInOrderCurrency,
-                AdjustmentModeId = ((int)settings.AdjustmentMode),
+                AdjustmentModeId = (int)settings.AdjustmentMode,
                 AppendAttributesToItemName = settings.AppendAttributesToItemName,
-                WantInvoiceModeId = ((int)settings.WantInvoiceMode),
+                WantInvoiceModeId = (int)settings.WantInvoiceMode,
                 NipAddressAttributeId = settings.NipAddressAttributeId,
                 IncludeCheckoutAttributesInComments = settings.IncludeCheckoutAttributesInComments,
                 PickupPointAttributeKeys = settings.PickupPointAttributeKeys,
@@ -154,81 +156,71 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
                 StatusIdCancelled = settings.StatusIdCancelled,
                 DefaultCourierCode = settings.DefaultCourierCode,
                 MaxPushAttempts = settings.MaxPushAttempts,
-                LogModeId = ((int)settings.LogMode),
+                LogModeId = (int)settings.LogMode,
                 LogConnectorReads = settings.LogConnectorReads,
                 LogRetentionDays = effectiveSettings.LogRetentionDays,
                 showDebugInfo = effectiveSettings.showDebugInfo,
                 SerialNumber = effectiveSettings.SerialNumber,
-                LicenseStatus = await _verificationService.GetLicenseStatusAsync(),
-                StoreUrl = await _verificationService.GetStoreUrlAsync(),
-                TrialPeriodEnd = _verificationService.GetTrialPeriodEnd()
+                LicenseStatus = await _license.GetLicenseStatusAsync(),
+                StoreUrl = await _license.GetStoreUrlAsync(),
+                TrialPeriodEnd = _license.GetTrialPeriodEnd()
             };
             if (model.HasPassword)
             {
-                int num = 0;
-                foreach (Nop.Core.Domain.Stores.Store store in stores)
+                int storesWithPassword = 0;
+                foreach (Store store in stores)
                 {
                     BaseLinkerSettings baseLinkerSettings = store.Id == storeScope ? settings : await _settingService.LoadSettingAsync<BaseLinkerSettings>(store.Id);
                     if (string.Equals(baseLinkerSettings.CommunicationPassword?.Trim(), settings.CommunicationPassword?.Trim(), StringComparison.Ordinal))
-                        ++num;
+                        ++storesWithPassword;
                 }
-                model.SamePassword = num > 1;
+                model.SamePassword = storesWithPassword > 1;
             }
-            var nullable = storeScope <= 0 ? stores.Select(item => _connectorService.GetLastCall(item.Id)).Where(call => call.HasValue).OrderByDescending(call => call.Value.When).FirstOrDefault() : _connectorService.GetLastCall(storeScope);
-            if (nullable.HasValue)
+            var lastCall = storeScope <= 0 ? stores.Select(item => _connectorService.GetLastCall(item.Id)).Where(call => call.HasValue).OrderByDescending(call => call.Value.When).FirstOrDefault() : _connectorService.GetLastCall(storeScope);
+            if (lastCall.HasValue)
             {
-                DateTime date = await _dateTimeHelper.ConvertToUserTimeAsync(nullable.Value.When, DateTimeKind.Utc);
-                model.LastCall = string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.Message.LastCall"), date.ToString("yyyy-MM-dd HH:mm:ss"), nullable.Value.Action);
+                DateTime date = await _dateTimeHelper.ConvertToUserTimeAsync(lastCall.Value.When, DateTimeKind.Utc);
+                model.LastCall = string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.Message.LastCall"), date.ToString("yyyy-MM-dd HH:mm:ss"), lastCall.Value.Action);
             }
-            model.AvailableOrderStatuses = await ToSelectListItemsAsync(Nop.Core.Domain.Orders.OrderStatus.Pending);
+            model.AvailableOrderStatuses = await ToSelectListItemsAsync(OrderStatus.Pending);
             model.AvailableAdjustmentModes = await ToSelectListItemsAsync(settings.AdjustmentMode);
             model.AvailableWantInvoiceModes = await ToSelectListItemsAsync(settings.WantInvoiceMode);
             model.AvailableLogModes = await ToSelectListItemsAsync(settings.LogMode);
-            IList<IPaymentMethod> paymentMethods = await _paymentPluginManager.LoadAllPluginsAsync();
-            foreach (IPaymentMethod paymentMethod in paymentMethods)
+            foreach (IPaymentMethod paymentMethod in await _paymentPluginManager.LoadAllPluginsAsync())
                 model.AvailablePaymentMethods.Add(new SelectListItem(paymentMethod.PluginDescriptor.FriendlyName, paymentMethod.PluginDescriptor.SystemName));
             foreach (string codPaymentMethod in model.SelectedCodPaymentMethods)
                 AddSelectItemIfMissing(model.AvailablePaymentMethods, codPaymentMethod, codPaymentMethod);
             model.AvailableAddressAttributes.Add(new SelectListItem(customValueText, "0"));
-            IList<AddressAttribute> source = await _addressAttributeService.GetAllAttributesAsync();
-            foreach (AddressAttribute addressAttribute in source)
+            foreach (AddressAttribute addressAttribute in await _addressAttributeService.GetAllAttributesAsync())
                 model.AvailableAddressAttributes.Add(new SelectListItem(addressAttribute.Name, addressAttribute.Id.ToString(CultureInfo.InvariantCulture)));
-            string str1 = settings.NipAddressAttributeId.ToString(CultureInfo.InvariantCulture);
-            string text = settings.NipAddressAttributeId.ToString(CultureInfo.InvariantCulture);
-            AddSelectItemIfMissing(model.AvailableAddressAttributes, str1, text);
+            string nipAddressAttributeId = settings.NipAddressAttributeId.ToString(CultureInfo.InvariantCulture);
+            AddSelectItemIfMissing(model.AvailableAddressAttributes, nipAddressAttributeId, nipAddressAttributeId);
             model.AvailableLanguages.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.NoLanguage"), "0"));
-            IList<Nop.Core.Domain.Localization.Language> allLanguagesAsync = await _languageService.GetAllLanguagesAsync(true);
-            foreach (Nop.Core.Domain.Localization.Language current in allLanguagesAsync)
-                model.AvailableLanguages.Add(new SelectListItem(current.Name, current.Id.ToString(CultureInfo.InvariantCulture)));
+            foreach (Language language in await _languageService.GetAllLanguagesAsync(true))
+                model.AvailableLanguages.Add(new SelectListItem(language.Name, language.Id.ToString(CultureInfo.InvariantCulture)));
             model.AvailableWarehouses.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.NoWarehouse"), "0"));
-            IList<Nop.Core.Domain.Shipping.Warehouse> allWarehousesAsync = await _warehouseService.GetAllWarehousesAsync();
-            foreach (Nop.Core.Domain.Shipping.Warehouse current in allWarehousesAsync)
-                model.AvailableWarehouses.Add(new SelectListItem(current.Name, current.Id.ToString(CultureInfo.InvariantCulture)));
-            List<string> stringList = new List<string>();
+            foreach (Warehouse warehouse in await _warehouseService.GetAllWarehousesAsync())
+                model.AvailableWarehouses.Add(new SelectListItem(warehouse.Name, warehouse.Id.ToString(CultureInfo.InvariantCulture)));
+            List<string> apiErrors = new List<string>();
             model.AvailableShops.Add(new SelectListItem(customValueText, "0"));
             model.AvailableBaseLinkerStatuses.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.NoStatus"), "0"));
             if (model.HasApiToken)
             {
-                (IDictionary<int, string> Shops, string Error) tuple = await _apiService.GetShopSourcesAsync(settings);
-                IDictionary<int, string> shops = tuple.Shops;
-                string error = tuple.Error;
-                if (!string.IsNullOrEmpty(error))
-                    stringList.Add(error);
-                foreach (KeyValuePair<int, string> keyValuePair in shops.OrderBy(item => item.Value))
+                var (shops, shopsError) = await _apiService.GetShopSourcesAsync(settings);
+                if (!string.IsNullOrEmpty(shopsError))
+                    apiErrors.Add(shopsError);
+                foreach (var (shopSourceId, shopName) in shops.OrderBy(item => item.Value))
                 {
-                    var (shopSourceId, str2) = (keyValuePair.Key, keyValuePair.Value);
-                    model.AvailableShops.Add(new SelectListItem(str2 + " (" + shopSourceId.ToString(CultureInfo.InvariantCulture) + ")", shopSourceId.ToString(CultureInfo.InvariantCulture)));
+                    model.AvailableShops.Add(new SelectListItem(shopName + " (" + shopSourceId.ToString(CultureInfo.InvariantCulture) + ")", shopSourceId.ToString(CultureInfo.InvariantCulture)));
                 }
-                (IList<ApiOrderStatus> Statuses, string Error) statusTuple = await _apiService.GetOrderStatusesAsync(settings);
-                IList<ApiOrderStatus> statuses = statusTuple.Statuses;
-                string str3 = statusTuple.Error;
-                if (!string.IsNullOrEmpty(str3))
-                    stringList.Add(str3);
+                var (statuses, statusesError) = await _apiService.GetOrderStatusesAsync(settings);
+                if (!string.IsNullOrEmpty(statusesError))
+                    apiErrors.Add(statusesError);
                 foreach (ApiOrderStatus status in statuses)
                     model.AvailableBaseLinkerStatuses.Add(new SelectListItem(status.Name, status.Id.ToString(CultureInfo.InvariantCulture)));
             }
             AddSelectItemIfMissing(model.AvailableShops, settings.ShopSourceId.ToString(CultureInfo.InvariantCulture), string.Format("Sprzedawca #{0} (BaseLinker)", settings.ShopSourceId));
-            int[] numArray = new int[6]
+            foreach (int statusId in new[]
             {
                 settings.StatusIdPending,
                 settings.StatusIdProcessing,
@@ -236,82 +228,80 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
                 settings.StatusIdDelivered,
                 settings.StatusIdComplete,
                 settings.StatusIdCancelled
-            };
-            for (int index = 0; index < numArray.Length; ++index)
+            })
             {
-                int value = numArray[index];
-                AddSelectItemIfMissing(model.AvailableBaseLinkerStatuses, value.ToString(CultureInfo.InvariantCulture), string.Format("Status #{0} (BaseLinker)", value));
+                AddSelectItemIfMissing(model.AvailableBaseLinkerStatuses, statusId.ToString(CultureInfo.InvariantCulture), string.Format("Status #{0} (BaseLinker)", statusId));
             }
-            if (stringList.Any<string>())
-                model.ApiListsError = string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.ApiListsError"), string.Join(", ", stringList.Distinct<string>()));
-            (int Pending, int Failed) queueCounts = await _recordService.CountQueueItemsAsync(storeScope <= 0 ? new int?() : new int?(storeScope));
+            if (apiErrors.Any())
+                model.ApiListsError = string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.BaseLinker.Admin.ApiListsError"), string.Join(", ", apiErrors.Distinct()));
+            (int Pending, int Failed) queueCounts = await _recordService.CountQueueItemsAsync(storeScope <= 0 ? null : storeScope);
             model.QueuePending = queueCounts.Pending;
             model.QueueFailed = queueCounts.Failed;
             if (storeScope > 0)
             {
-                model.Enabled_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.Enabled, storeScope);
-                model.CommunicationPassword_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, string?>(settings, entity => entity.CommunicationPassword, storeScope);
-                model.ExportOrdersOfAllStores_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.ExportOrdersOfAllStores, storeScope);
-                model.TestMode_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.TestMode, storeScope);
-                model.OfferOrders_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.OfferOrders, storeScope);
-                model.ExportOrderStatusIds_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, string?>(settings, entity => entity.ExportOrderStatusIds, storeScope);
-                model.ExportFromDateUtc_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, DateTime>(settings, entity => entity.ExportFromDateUtc, storeScope);
-                model.TreatCodAsPaid_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.TreatCodAsPaid, storeScope);
-                model.CodPaymentMethodSystemNames_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, string?>(settings, entity => entity.CodPaymentMethodSystemNames, storeScope);
-                model.ExcludeBaseLinkerOrders_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.ExcludeBaseLinkerOrders, storeScope);
-                model.ExportAmountsInOrderCurrency_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.ExportAmountsInOrderCurrency, storeScope);
-                model.AdjustmentModeId_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, OrderAdjustmentMode>(settings, entity => entity.AdjustmentMode, storeScope);
-                model.AppendAttributesToItemName_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.AppendAttributesToItemName, storeScope);
-                model.WantInvoiceModeId_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, WantInvoiceMode>(settings, entity => entity.WantInvoiceMode, storeScope);
-                model.NipAddressAttributeId_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.NipAddressAttributeId, storeScope);
-                model.IncludeCheckoutAttributesInComments_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.IncludeCheckoutAttributesInComments, storeScope);
-                model.PickupPointAttributeKeys_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, string?>(settings, entity => entity.PickupPointAttributeKeys, storeScope);
-                model.ApplyStatusUpdates_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.ApplyStatusUpdates, storeScope);
-                model.ApplyPaidUpdates_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.ApplyPaidUpdates, storeScope);
-                model.ApplyTrackingNumbers_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.ApplyTrackingNumbers, storeScope);
-                model.AllowCancelOrders_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.AllowCancelOrders, storeScope);
-                model.CompleteMarksShippedAndDelivered_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.CompleteMarksShippedAndDelivered, storeScope);
-                model.NotifyCustomerAboutShipment_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.NotifyCustomerAboutShipment, storeScope);
-                model.NotifyCustomerAboutDelivery_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.NotifyCustomerAboutDelivery, storeScope);
-                model.NotifyCustomerAboutCancellation_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.NotifyCustomerAboutCancellation, storeScope);
-                model.AddTrackingNoteForCustomer_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.AddTrackingNoteForCustomer, storeScope);
-                model.OfferCatalog_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.OfferCatalog, storeScope);
-                model.CatalogLanguageId_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.CatalogLanguageId, storeScope);
-                model.IncludeUnpublishedProducts_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.IncludeUnpublishedProducts, storeScope);
-                model.UnmanagedStockQuantity_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.UnmanagedStockQuantity, storeScope);
-                model.ApplyDiscountsToCatalogPrices_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.ApplyDiscountsToCatalogPrices, storeScope);
-                model.AllowQuantityUpdate_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.AllowQuantityUpdate, storeScope);
-                model.StockWarehouseId_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.StockWarehouseId, storeScope);
-                model.AllowPriceUpdate_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.AllowPriceUpdate, storeScope);
-                model.UpdateOldPrice_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.UpdateOldPrice, storeScope);
-                model.AllowOrderAdd_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.AllowOrderAdd, storeScope);
-                model.OrderAddAssignToRegisteredCustomer_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.OrderAddAssignToRegisteredCustomer, storeScope);
-                model.OrderAddPlaceholderProductId_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.OrderAddPlaceholderProductId, storeScope);
-                model.OrderAddReduceStock_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.OrderAddReduceStock, storeScope);
-                model.OrderAddPublishEvents_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.OrderAddPublishEvents, storeScope);
-                model.ApiEnabled_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.ApiEnabled, storeScope);
-                model.ApiToken_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, string?>(settings, entity => entity.ApiToken, storeScope);
-                model.ShopSourceId_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.ShopSourceId, storeScope);
-                model.PushOrderStatus_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.PushOrderStatus, storeScope);
-                model.PushPayment_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.PushPayment, storeScope);
-                model.PushShipments_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.PushShipments, storeScope);
-                model.StatusIdPending_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.StatusIdPending, storeScope);
-                model.StatusIdProcessing_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.StatusIdProcessing, storeScope);
-                model.StatusIdShipped_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.StatusIdShipped, storeScope);
-                model.StatusIdDelivered_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.StatusIdDelivered, storeScope);
-                model.StatusIdComplete_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.StatusIdComplete, storeScope);
-                model.StatusIdCancelled_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.StatusIdCancelled, storeScope);
-                model.DefaultCourierCode_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, string?>(settings, entity => entity.DefaultCourierCode, storeScope);
-                model.MaxPushAttempts_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, int>(settings, entity => entity.MaxPushAttempts, storeScope);
-                model.LogModeId_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, IntegrationLogMode>(settings, entity => entity.LogMode, storeScope);
-                model.LogConnectorReads_OverrideForStore = await _settingService.SettingExistsAsync<BaseLinkerSettings, bool>(settings, entity => entity.LogConnectorReads, storeScope);
+                model.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.Enabled, storeScope);
+                model.CommunicationPassword_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.CommunicationPassword, storeScope);
+                model.ExportOrdersOfAllStores_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ExportOrdersOfAllStores, storeScope);
+                model.TestMode_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.TestMode, storeScope);
+                model.OfferOrders_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.OfferOrders, storeScope);
+                model.ExportOrderStatusIds_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ExportOrderStatusIds, storeScope);
+                model.ExportFromDateUtc_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ExportFromDateUtc, storeScope);
+                model.TreatCodAsPaid_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.TreatCodAsPaid, storeScope);
+                model.CodPaymentMethodSystemNames_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.CodPaymentMethodSystemNames, storeScope);
+                model.ExcludeBaseLinkerOrders_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ExcludeBaseLinkerOrders, storeScope);
+                model.ExportAmountsInOrderCurrency_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ExportAmountsInOrderCurrency, storeScope);
+                model.AdjustmentModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.AdjustmentMode, storeScope);
+                model.AppendAttributesToItemName_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.AppendAttributesToItemName, storeScope);
+                model.WantInvoiceModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.WantInvoiceMode, storeScope);
+                model.NipAddressAttributeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.NipAddressAttributeId, storeScope);
+                model.IncludeCheckoutAttributesInComments_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.IncludeCheckoutAttributesInComments, storeScope);
+                model.PickupPointAttributeKeys_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.PickupPointAttributeKeys, storeScope);
+                model.ApplyStatusUpdates_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ApplyStatusUpdates, storeScope);
+                model.ApplyPaidUpdates_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ApplyPaidUpdates, storeScope);
+                model.ApplyTrackingNumbers_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ApplyTrackingNumbers, storeScope);
+                model.AllowCancelOrders_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.AllowCancelOrders, storeScope);
+                model.CompleteMarksShippedAndDelivered_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.CompleteMarksShippedAndDelivered, storeScope);
+                model.NotifyCustomerAboutShipment_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.NotifyCustomerAboutShipment, storeScope);
+                model.NotifyCustomerAboutDelivery_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.NotifyCustomerAboutDelivery, storeScope);
+                model.NotifyCustomerAboutCancellation_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.NotifyCustomerAboutCancellation, storeScope);
+                model.AddTrackingNoteForCustomer_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.AddTrackingNoteForCustomer, storeScope);
+                model.OfferCatalog_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.OfferCatalog, storeScope);
+                model.CatalogLanguageId_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.CatalogLanguageId, storeScope);
+                model.IncludeUnpublishedProducts_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.IncludeUnpublishedProducts, storeScope);
+                model.UnmanagedStockQuantity_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.UnmanagedStockQuantity, storeScope);
+                model.ApplyDiscountsToCatalogPrices_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ApplyDiscountsToCatalogPrices, storeScope);
+                model.AllowQuantityUpdate_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.AllowQuantityUpdate, storeScope);
+                model.StockWarehouseId_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.StockWarehouseId, storeScope);
+                model.AllowPriceUpdate_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.AllowPriceUpdate, storeScope);
+                model.UpdateOldPrice_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.UpdateOldPrice, storeScope);
+                model.AllowOrderAdd_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.AllowOrderAdd, storeScope);
+                model.OrderAddAssignToRegisteredCustomer_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.OrderAddAssignToRegisteredCustomer, storeScope);
+                model.OrderAddPlaceholderProductId_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.OrderAddPlaceholderProductId, storeScope);
+                model.OrderAddReduceStock_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.OrderAddReduceStock, storeScope);
+                model.OrderAddPublishEvents_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.OrderAddPublishEvents, storeScope);
+                model.ApiEnabled_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ApiEnabled, storeScope);
+                model.ApiToken_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ApiToken, storeScope);
+                model.ShopSourceId_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.ShopSourceId, storeScope);
+                model.PushOrderStatus_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.PushOrderStatus, storeScope);
+                model.PushPayment_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.PushPayment, storeScope);
+                model.PushShipments_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.PushShipments, storeScope);
+                model.StatusIdPending_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.StatusIdPending, storeScope);
+                model.StatusIdProcessing_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.StatusIdProcessing, storeScope);
+                model.StatusIdShipped_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.StatusIdShipped, storeScope);
+                model.StatusIdDelivered_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.StatusIdDelivered, storeScope);
+                model.StatusIdComplete_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.StatusIdComplete, storeScope);
+                model.StatusIdCancelled_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.StatusIdCancelled, storeScope);
+                model.DefaultCourierCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.DefaultCourierCode, storeScope);
+                model.MaxPushAttempts_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.MaxPushAttempts, storeScope);
+                model.LogModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.LogMode, storeScope);
+                model.LogConnectorReads_OverrideForStore = await _settingService.SettingExistsAsync(settings, entity => entity.LogConnectorReads, storeScope);
             }
             return model;
         }
 
-        public virtual async Task<BaseLinkerOrderCardModel?> PrepareOrderCardModelAsync(Nop.Core.Domain.Orders.Order order, bool canEdit, bool canViewLog)
+        public virtual async Task<BaseLinkerOrderCardModel?> PrepareOrderCardModelAsync(Order order, bool canEdit, bool canViewLog)
         {
-            ArgumentNullException.ThrowIfNull(order, nameof(order));
+            ArgumentNullException.ThrowIfNull(order);
             BaseLinkerSettings settings = await _settingService.LoadSettingAsync<BaseLinkerSettings>(order.StoreId);
             BaseLinkerOrderLink link = await _recordService.GetLinkByOrderIdAsync(order.Id);
             if (!settings.Enabled && link == null)
@@ -346,26 +336,22 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
                     : null;
                 model.CourierName = link.CourierName;
                 model.TrackingUrl = link.TrackingUrl;
-                model.TrackingNumbers = (link.TrackingNumbers ?? string.Empty).Split(new char[2]
-                {
-                    '\r',
-                    '\n'
-                }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList<string>();
+                model.TrackingNumbers = (link.TrackingNumbers ?? string.Empty).Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
             }
-            IList<BaseLinkerQueueItem> source = await _recordService.GetQueueItemsByOrderIdAsync(order.Id);
-            foreach (BaseLinkerQueueItem item in source.Where(queueItem => queueItem.Status == QueueStatus.Pending || queueItem.Status == QueueStatus.Failed))
+            IList<BaseLinkerQueueItem> queueItems = await _recordService.GetQueueItemsByOrderIdAsync(order.Id);
+            foreach (BaseLinkerQueueItem item in queueItems.Where(queueItem => queueItem.Status == QueueStatus.Pending || queueItem.Status == QueueStatus.Failed))
             {
-                BaseLinkerQueueItemModel linkerQueueItemModel = new BaseLinkerQueueItemModel();
-                linkerQueueItemModel.Id = item.Id;
-                linkerQueueItemModel.Action = await _localizationService.GetLocalizedEnumAsync<QueueAction>(item.Action);
-                linkerQueueItemModel.StatusId = item.StatusId;
-                linkerQueueItemModel.Status = await _localizationService.GetLocalizedEnumAsync<QueueStatus>(item.Status);
-                linkerQueueItemModel.Attempts = item.Attempts;
-                linkerQueueItemModel.LastError = item.LastError;
-                linkerQueueItemModel.NextAttemptOn = item.Status == QueueStatus.Pending
+                BaseLinkerQueueItemModel itemModel = new BaseLinkerQueueItemModel();
+                itemModel.Id = item.Id;
+                itemModel.Action = await _localizationService.GetLocalizedEnumAsync<QueueAction>(item.Action);
+                itemModel.StatusId = item.StatusId;
+                itemModel.Status = await _localizationService.GetLocalizedEnumAsync<QueueStatus>(item.Status);
+                itemModel.Attempts = item.Attempts;
+                itemModel.LastError = item.LastError;
+                itemModel.NextAttemptOn = item.Status == QueueStatus.Pending
                     ? await _dateTimeHelper.ConvertToUserTimeAsync(item.NextAttemptOnUtc, DateTimeKind.Utc)
                     : null;
-                model.QueueItems.Add(linkerQueueItemModel);
+                model.QueueItems.Add(itemModel);
             }
             return model;
         }
