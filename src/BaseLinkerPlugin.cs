@@ -21,13 +21,13 @@ namespace MelveVo.Plugin.Misc.BaseLinker
 {
     public class BaseLinkerPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     {
-        private readonly Nop.Data.IRepository<GenericAttribute> _genericAttributeRepository;
+        private readonly IRepository<GenericAttribute> _genericAttributeRepository;
         private readonly IScheduleTaskService _scheduleTaskService;
         private readonly ISettingService _settingService;
         private readonly IWebHelper _webHelper;
         private readonly WidgetSettings _widgetSettings;
 
-        public BaseLinkerPlugin(Nop.Data.IRepository<GenericAttribute> genericAttributeRepository,
+        public BaseLinkerPlugin(IRepository<GenericAttribute> genericAttributeRepository,
             IScheduleTaskService scheduleTaskService,
             ISettingService settingService,
             IWebHelper webHelper,
@@ -139,7 +139,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker
                 LogRetentionDays = 30,
                 showDebugInfo = false,
                 SerialNumber = "",
-                Version = 100
+                Version = PluginLog.ReleaseVersion
             });
 
             //widget
@@ -172,7 +172,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker
             await InstallLocaleResources.UnInstallAsync();
 
             var syncTask =
-                await _scheduleTaskService.GetTaskByTypeAsync($"{BaseLinkerDefaults.TaskType}");
+                await _scheduleTaskService.GetTaskByTypeAsync(BaseLinkerDefaults.TaskType);
             if (syncTask is not null)
                 await _scheduleTaskService.DeleteTaskAsync(syncTask);
 
@@ -181,8 +181,6 @@ namespace MelveVo.Plugin.Misc.BaseLinker
                 _widgetSettings.ActiveWidgetSystemNames.Remove(PluginDescriptor.SystemName);
                 await _settingService.SaveSettingAsync(_widgetSettings);
             }
-
-
 
             await _settingService.DeleteSettingAsync<BaseLinkerSettings>();
             await _genericAttributeRepository.DeleteAsync(_ => _.Key.StartsWith("MelveVo.BaseLinker."));
@@ -196,11 +194,11 @@ namespace MelveVo.Plugin.Misc.BaseLinker
             // Auto update the data.
             var settingService = EngineContext.Current.Resolve<ISettingService>();
             var settings = await settingService.LoadSettingAsync<BaseLinkerSettings>();
-            var needToUpate = settings.Version < 100;
-            await InstallLocaleResources.UpdateAsync(needToUpate);
-            if (needToUpate)
+            var needToUpdate = settings.Version < PluginLog.ReleaseVersion;
+            await InstallLocaleResources.UpdateAsync(needToUpdate);
+            if (needToUpdate)
             {
-                settings.Version = 100;
+                settings.Version = PluginLog.ReleaseVersion;
                 await settingService.SaveSettingAsync(settings, s => s.Version);
                 await settingService.ClearCacheAsync();
             }

@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker
 
             try
             {
-                await _recordService.DeleteOldQueueItemsAsync(30);
+                await _recordService.DeleteOldQueueItemsAsync(BaseLinkerDefaults.QueueRetentionDays);
             }
             catch (Exception ex)
             {

@@ -23,7 +23,7 @@ public class BaseLinkerViewComponent : NopViewComponent
     #region Fields
 
     private readonly BaseLinkerModelFactory        modelFactory;
-    private readonly ZENDATRALogger                     zendatraLogger;
+    private readonly ZENDATRALogger                zendatraLogger;
     private readonly IGenericAttributeService      genericAttributeService;
     private readonly IOrderService                 orderService;
     private readonly IPermissionService            permissionService;
@@ -44,7 +44,7 @@ public class BaseLinkerViewComponent : NopViewComponent
         IWorkContext workContext)
     {
         this.modelFactory            = modelFactory;
-        this.zendatraLogger               = zendatraLogger;
+        this.zendatraLogger          = zendatraLogger;
         this.genericAttributeService = genericAttributeService;
         this.orderService            = orderService;
         this.permissionService       = permissionService;
@@ -79,7 +79,7 @@ public class BaseLinkerViewComponent : NopViewComponent
 
         try
         {
-            var canEdit    = await permissionService.AuthorizeAsync(StandardPermission.Orders.ORDERS_EDIT);
+            var canEdit = await permissionService.AuthorizeAsync(StandardPermission.Orders.ORDERS_EDIT);
             var priceAccess = await permissionService.AuthorizeAsync(StandardPermission.Orders.ORDERS_DISPLAY_PRICES);
             var model = await modelFactory.PrepareOrderCardModelAsync(order, canEdit, priceAccess);
 

@@ -33,7 +33,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
         private readonly INopFileProvider _fileProvider;
         private readonly INotificationService _notificationService;
 
-        private readonly TestDataPlugin _managePlugin;
+        private readonly TestDataPlugin _license;
 
         // nopCommerce
         private readonly ISettingService _settingService;
@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
                                             IStaticCacheManager staticCacheManager,
                                             IStoreContext storeContext,
                                             IStoreService storeService,
-                                            TestDataPlugin vsn)
+                                            TestDataPlugin license)
         {
             _modelFactory = modelFactory;
             _zendatraLogger = zendatraLogger;
@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
             _staticCacheManager = staticCacheManager;
             _storeContext = storeContext;
             _storeService = storeService;
-            _managePlugin = vsn;
+            _license = license;
         }
 
         private static string BuildViewPath(string viewName)
@@ -77,7 +77,6 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
 
         private static T ParseEnumById<T>(int id, T fallback) where T : struct, Enum
             => Enum.IsDefined(typeof(T), id) ? (T)(object)id : fallback;
-
 
         private async Task<bool> ApplySettings(ConfigurationModel model, int storeScope)
         {
@@ -159,7 +158,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
             settings.StatusIdDelivered = Math.Max(0, model.StatusIdDelivered);
             settings.StatusIdComplete = Math.Max(0, model.StatusIdComplete);
             settings.StatusIdCancelled = Math.Max(0, model.StatusIdCancelled);
-            settings.DefaultCourierCode = CommonHelper.EnsureMaximumLength(model.DefaultCourierCode?.Trim() ?? string.Empty, 20);
+            settings.DefaultCourierCode = CommonHelper.EnsureMaximumLength(model.DefaultCourierCode?.Trim() ?? string.Empty, BaseLinkerDefaults.MaxCourierCodeLength);
             settings.MaxPushAttempts = Math.Clamp(model.MaxPushAttempts, 1, 100);
             settings.LogMode = ParseEnumById(model.LogModeId, IntegrationLogMode.All);
             settings.LogConnectorReads = model.LogConnectorReads;
@@ -342,7 +341,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
                 settings, x => x.LogConnectorReads, model.LogConnectorReads_OverrideForStore, storeScope, false);
 
             await _settingService.ClearCacheAsync();
-            await _staticCacheManager.RemoveAsync(Nop.Services.Configuration.NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             if (apiTokenChanged)
             {
@@ -372,15 +371,14 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
                 return await Configure();
 
             var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-            var newToken = await ApplySettings(model, storeScope);
+            var apiTokenChanged = await ApplySettings(model, storeScope);
 
-            await _managePlugin.RefreshRegisterAsync();
+            await _license.RefreshRegisterAsync();
 
             _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConfigurationSaved"));
 
-            if (newToken)
+            if (apiTokenChanged)
                 await ReloadListsCoreAsync(storeScope);
-
 
             return RedirectToConfigureView();
         }
@@ -400,10 +398,6 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
 
             return RedirectToConfigureView();
         }
-
-
-
-
 
         [HttpPost, ActionName("Configure")]
         [FormValueRequired("reloadlists")]
@@ -481,8 +475,6 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
             }
         }
 
-
-
         [HttpPost]
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public async Task<IActionResult> RestoreDefaultResources()
@@ -523,15 +515,15 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public async Task<IActionResult> ExtendTrial()
         {
-            if (await _managePlugin.RenewTrialPeriodAsync())
+            if (await _license.RenewTrialPeriodAsync())
             {
                 _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.TrialPeriodExtended"));
             }
             else
             {
-                if (_managePlugin.HasErrors())
+                if (_license.HasErrors())
                 {
-                    foreach (var error in _managePlugin.GetErrors())
+                    foreach (var error in _license.GetErrors())
                         _notificationService.ErrorNotification(error);
                 }
             }
@@ -547,26 +539,24 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Controllers
 
             if (result.Error == null)
             {
-                _notificationService.SuccessNotification(string.Format( 
+                _notificationService.SuccessNotification(string.Format(
                     await _localizationService.GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.ListsReloaded"),
                     result.Sources.Count));
 
                 return;
             }
-                
 
             _notificationService.ErrorNotification(string.Format(
                 await _localizationService.GetResourceAsync("Plugins.MelveVo.Plugin.Misc.BaseLinker.ConnectionFailed"),
                 result.Error));
         }
 
-
         private async Task DisplayLicenceAsync()
         {
-            var licenceMessage = await _managePlugin.GetMessageAboutLicenceAsync();
+            var licenceMessage = await _license.GetMessageAboutLicenceAsync();
             if (!string.IsNullOrEmpty(licenceMessage))
             {
-                var status = await _managePlugin.GetLicenseStatusAsync();
+                var status = await _license.GetLicenseStatusAsync();
                 if (status == LicenseStatus.Registered || status == LicenseStatus.Development)
                 {
                     _notificationService.WarningNotification(licenceMessage, false);
