@@ -122,7 +122,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
     private CacheKey CacheKey(CacheKey cacheKey, string token)
     {
         var preparedCacheKey = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, BaseLinkerApiClient.GetTokenHash(token));
-        preparedCacheKey.CacheTime = 60;
+        preparedCacheKey.CacheTime = BaseLinkerDefaults.ApiListCacheMinutes;
         return preparedCacheKey;
     }
 
@@ -515,7 +515,7 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
                     OrderId = baseLinkerOrderId,
                     PaymentDate = BaseLinkerOrderExportService.ToUnixTime(order.PaidDateUtc ?? now),
                     PaymentDone = Math.Round(order.OrderTotal * currencyRate, 2),
-                    PaymentComment = CommonHelper.EnsureMaximumLength(paymentMethodName, 30),
+                    PaymentComment = CommonHelper.EnsureMaximumLength(paymentMethodName, BaseLinkerDefaults.MaxPaymentCommentLength),
                     ExternalPaymentId = string.IsNullOrWhiteSpace(paymentId) ? null : CommonHelper.EnsureMaximumLength(paymentId.Trim(), 30)
                 };
                 requestPayload = paymentRequest;
@@ -532,8 +532,8 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
                 var packageRequest = new CreatePackageManualRequest
                 {
                     OrderId = baseLinkerOrderId,
-                    CourierCode = CommonHelper.EnsureMaximumLength(courierCode, 20),
-                    PackageNumber = CommonHelper.EnsureMaximumLength(trackingNumber, 40),
+                    CourierCode = CommonHelper.EnsureMaximumLength(courierCode, BaseLinkerDefaults.MaxCourierCodeLength),
+                    PackageNumber = CommonHelper.EnsureMaximumLength(trackingNumber, BaseLinkerDefaults.MaxPackageNumberLength),
                     PickupDate = BaseLinkerOrderExportService.ToUnixTime(shipment?.ShippedDateUtc ?? now)
                 };
                 requestPayload = packageRequest;

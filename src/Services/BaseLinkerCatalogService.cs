@@ -25,8 +25,8 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Services;
 
 public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
 {
-    private const int PageSize = 1000;
-    private const int MaxItemsPerRequest = 1000;
+    private const int PageSize = BaseLinkerDefaults.ProductsPageSize;
+    private const int MaxItemsPerRequest = BaseLinkerDefaults.MaxUpdateElements;
 
     private readonly CurrencySettings _currencySettings;
     private readonly ICategoryService _categoryService;
@@ -480,8 +480,8 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
         var page = Math.Max(1, request.GetInt("page", 1));
         var catalogProducts = await GetExportableProductsAsync(store, settings);
         var orderedProducts = catalogProducts.OrderBy(product => product.Id);
-        var products = await orderedProducts.CountAsync();
-        var total = (int)Math.Ceiling(products / (decimal)PageSize);
+        var productCount = await orderedProducts.CountAsync();
+        var pageCount = (int)Math.Ceiling(productCount / (decimal)PageSize);
         var pageProducts = await orderedProducts.Skip((page - 1) * PageSize).Take(PageSize).ToListAsync();
         var data = await LoadDataAsync(pageProducts);
         var response = new JObject();
@@ -506,18 +506,17 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
             response[product.Id.ToString(CultureInfo.InvariantCulture)] = item;
         }
 
-        if (total > 1)
-            response["pages"] = total;
+        if (pageCount > 1)
+            response["pages"] = pageCount;
 
         var entity = prices ? "Returned prices" : "Returned quantity";
-        var result = new ConnectorResult
+        return new ConnectorResult
         {
             Response = EmptyJsonAsArray(response),
             Count = pageProducts.Count,
             LogType = BaseLinkerLogType.Catalog,
-            Summary = $"{entity} for {pageProducts.Count} of {products} products, page {page}/{Math.Max(total, 1)}."
+            Summary = $"{entity} for {pageProducts.Count} of {productCount} products, page {page}/{Math.Max(pageCount, 1)}."
         };
-        return result;
     }
 
     private static object EmptyJsonAsArray(JObject value) => value.Count == 0 ? new JArray() : value;

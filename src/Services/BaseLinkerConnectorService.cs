@@ -246,7 +246,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
                 {
                     Platform = BaseLinkerDefaults.ConnectorPlatform,
                     Version = BaseLinkerDefaults.ConnectorVersion,
-                    Standard = 4
+                    Standard = BaseLinkerDefaults.ConnectorStandard
                 };
                 return new ConnectorResult
                 {
@@ -357,7 +357,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
         detail.AppendLine("[Response]");
         detail.AppendLine(failed
             ? ConnectorJson.Serialize(new ConnectorErrorResponse { ErrorCode = errorCode, ErrorText = errorText })
-            : CommonHelper.EnsureMaximumLength(ConnectorJson.Serialize(result?.Response), 100000));
+            : CommonHelper.EnsureMaximumLength(ConnectorJson.Serialize(result?.Response), BaseLinkerDefaults.MaxLoggedDetailsLength));
 
         await _logService.LogAsync(settings, store?.Id ?? 0, logType, level, action, summary, detail.ToString(),
             result?.OrderId ?? 0, (int)Math.Min(int.MaxValue, durationMs), request.ClientIp);
@@ -396,7 +396,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
 
             counter.Count++;
             count = counter.Count;
-            if (counter.Count >= 10)
+            if (counter.Count >= BaseLinkerDefaults.MaxFailedAttempts)
                 counter.BlockedUntil = now.Add(BaseLinkerDefaults.FailedAttemptsWindow);
         }
 
@@ -407,7 +407,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
             var settings = await _settingService.LoadSettingAsync<BaseLinkerSettings>();
             await _logService.LogAsync(settings, 0, BaseLinkerLogType.Security, BaseLinkerLogLevel.Warning, "login",
                 $"{count} failed authorization attempts in {BaseLinkerDefaults.FailedAttemptsWindow.TotalMinutes:F0} min. " +
-                $"Limit {10} exceeded — IP blocked for {BaseLinkerDefaults.FailedAttemptsWindow.TotalMinutes:F0} min.",
+                $"Limit {BaseLinkerDefaults.MaxFailedAttempts} exceeded — IP blocked for {BaseLinkerDefaults.FailedAttemptsWindow.TotalMinutes:F0} min.",
                 ipAddress: ipAddress);
         }
 
@@ -497,14 +497,14 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
 
         // 1. communication password and store access
         var hasPassword = !string.IsNullOrWhiteSpace(settings.CommunicationPassword);
-        var storeStatus = await _localizationService.GetResourceAsync("MelveVo.BaseLinker.SelfTest.StepStoreAccess");
-        var storeSummary = hasPassword
+        var storeStepName = await _localizationService.GetResourceAsync("MelveVo.BaseLinker.SelfTest.StepStoreAccess");
+        var storeStatus = hasPassword
             ? BaseLinkerLogLevel.Success.ToString()
             : BaseLinkerLogLevel.Error.ToString();
         var storeMessage = hasPassword
             ? null
             : await _localizationService.GetResourceAsync("MelveVo.BaseLinker.SelfTest.NoPassword");
-        Step(storeStatus, storeSummary, null, 0, storeMessage);
+        Step(storeStepName, storeStatus, null, 0, storeMessage);
 
         // 2. the connector's read actions
         var fixtures = new List<(string Action, Dictionary<string, string> Query)>
@@ -576,7 +576,7 @@ public class BaseLinkerConnectorService : IBaseLinkerConnectorService
             }
         }
 
-        // 3. an outward connection to BaseLinker (getInventories)
+        // 3. an outward connection to BaseLinker (getOrderSources)
         if (settings.ApiEnabled && !string.IsNullOrWhiteSpace(settings.ApiToken))
         {
             var stopwatch = Stopwatch.StartNew();

@@ -5,25 +5,25 @@ using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.BaseLinker.Api;
 using MelveVo.Plugin.Misc.BaseLinker.Domain;
-using global::Nop.Core;
-using global::Nop.Core.Domain.Catalog;
-using global::Nop.Core.Domain.Common;
-using global::Nop.Core.Domain.Customers;
-using global::Nop.Core.Domain.Directory;
-using global::Nop.Core.Domain.Orders;
-using global::Nop.Core.Domain.Payments;
-using global::Nop.Core.Domain.Shipping;
-using global::Nop.Core.Domain.Stores;
-using global::Nop.Data;
-using global::Nop.Services.Attributes;
-using global::Nop.Services.Catalog;
-using global::Nop.Services.Common;
-using global::Nop.Services.Customers;
-using global::Nop.Services.Directory;
-using global::Nop.Services.Localization;
-using global::Nop.Services.Orders;
-using global::Nop.Services.Payments;
-using global::Nop.Services.Shipping;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Stores;
+using Nop.Data;
+using Nop.Services.Attributes;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Shipping;
 using Newtonsoft.Json.Linq;
 namespace MelveVo.Plugin.Misc.BaseLinker.Services;
 
@@ -167,7 +167,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
         var resolved = SplitList(settings.ExportOrderStatusIds)
             .Select(ConnectorRequest.ParseInt)
             .Where(id => id.HasValue)
-            .Select(id => id!.Value)
+            .Select(id => id.Value)
             .ToList();
 
         return resolved.Any()
@@ -350,7 +350,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
         foreach (var orderItem in await _orderService.GetOrderItemsAsync(order.Id))
         {
             var product = await _productService.GetProductByIdAsync(orderItem.ProductId);
-            var attributeName = product is null
+            var itemName = product is null
                 ? orderItem.AttributeDescription
                 : await _localizationService.GetLocalizedAsync(product, entity => entity.Name, languageId);
 
@@ -362,7 +362,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             {
                 var attributeSuffix = await _productAttributeFormatter.FormatAttributesAsync(product, orderItem.AttributesXml, counterpartyCustomer, store, htmlEncode: false, renderPrices: false, renderProductAttributes: true, renderGiftCardAttributes: true, allowHyperlinks: false);
                 if (!string.IsNullOrWhiteSpace(attributeSuffix))
-                    attributeName = $"{attributeName} [{attributeSuffix.Trim()}]";
+                    itemName = $"{itemName} [{attributeSuffix.Trim()}]";
             }
 
             var quantity = Math.Max(orderItem.Quantity, 1);
@@ -371,7 +371,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             {
                 Id = orderItem.ProductId.ToString(CultureInfo.InvariantCulture),
                 VariantId = (combination?.Id ?? 0).ToString(CultureInfo.InvariantCulture),
-                Name = attributeName ?? string.Empty,
+                Name = itemName ?? string.Empty,
                 Quantity = orderItem.Quantity,
                 Price = Math.Round(orderItem.PriceInclTax * rate / quantity, 2)
             };
@@ -553,10 +553,10 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             return (int)OrderStatus.Complete;
 
         if (order.OrderStatus == OrderStatus.Processing && order.ShippingStatus == ShippingStatus.Delivered)
-            return 27;
+            return BaseLinkerDefaults.StatusDelivered;
 
         if (order.OrderStatus == OrderStatus.Processing && order.ShippingStatus == ShippingStatus.Shipped)
-            return 25;
+            return BaseLinkerDefaults.StatusShipped;
 
         return order.OrderStatusId;
     }
@@ -570,7 +570,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
     /// <returns>BaseLinker order payload.</returns>
     public virtual async Task<ConnectorOrder> PrepareOrderAsync(Order order, Store? store, BaseLinkerSettings settings)
     {
-        ArgumentNullException.ThrowIfNull(order, nameof(order));
+        ArgumentNullException.ThrowIfNull(order);
 
         var languageId = await GetCatalogLanguageIdAsync(store, settings);
         var (rate, currencyCode) = await GetExportCurrencyAsync(order, settings);
@@ -625,7 +625,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             ? order.CaptureTransactionId
             : order.AuthorizationTransactionId;
 
-        var result = new ConnectorOrder
+        return new ConnectorOrder
         {
             DeliveryFullName = deliveryFullName,
             DeliveryCompany = delivery.Company,
@@ -657,7 +657,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             PaymentMethodCod = MatchesCodPaymentMethod(settings, order.PaymentMethodSystemName) ? 1 : 0,
             PaymentExternalId = string.IsNullOrWhiteSpace(paymentExternalId) ? null : paymentExternalId.Trim(),
             Currency = currencyCode,
-            UserComments = CommonHelper.EnsureMaximumLength(checkoutAttributes, 500),
+            UserComments = CommonHelper.EnsureMaximumLength(checkoutAttributes, BaseLinkerDefaults.MaxUserCommentsLength),
             UserCommentsLong = checkoutAttributes,
             AdminComments = string.Empty,
             StatusId = GetConnectorStatusId(order).ToString(CultureInfo.InvariantCulture),
@@ -669,10 +669,8 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             WantInvoice = wantInvoice ? 1 : 0,
             ExtraField1 = order.CustomOrderNumber ?? string.Empty,
             ExtraField2 = string.Empty,
-            Products = await BuildOrderProductsAsync(order, store!, settings, rate, languageId)
+            Products = await BuildOrderProductsAsync(order, store, settings, rate, languageId)
         };
-
-        return result;
     }
 
     /// <summary>
@@ -689,8 +687,8 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
         {
             [((int)OrderStatus.Pending).ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetLocalizedEnumAsync(OrderStatus.Pending, languageId),
             [((int)OrderStatus.Processing).ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetLocalizedEnumAsync(OrderStatus.Processing, languageId),
-            [25.ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetResourceAsync("BaseLinker.OrderExport.Shipped", languageId),
-            [27.ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetResourceAsync("BaseLinker.OrderExport.Delivered", languageId),
+            [BaseLinkerDefaults.StatusShipped.ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetResourceAsync("BaseLinker.OrderExport.Shipped", languageId),
+            [BaseLinkerDefaults.StatusDelivered.ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetResourceAsync("BaseLinker.OrderExport.Delivered", languageId),
             [((int)OrderStatus.Complete).ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetLocalizedEnumAsync(OrderStatus.Complete, languageId),
             [((int)OrderStatus.Cancelled).ToString(CultureInfo.InvariantCulture)] = await _localizationService.GetLocalizedEnumAsync(OrderStatus.Cancelled, languageId)
         };
@@ -716,7 +714,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             await _recordService.GetOrCreateMethodIdAsync(MethodKind.Delivery, method.Name, method.Name);
         }
 
-        var since = DateTime.UtcNow.AddDays(-180);
+        var since = DateTime.UtcNow.AddDays(-BaseLinkerDefaults.DeliveryMethodsLookbackDays);
         var query = _orderRepository.Table
             .Where(order => !order.Deleted)
             .Where(order => order.CreatedOnUtc >= since)
@@ -724,10 +722,10 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             .Where(order => order.ShippingMethod != "");
 
         if (!settings.ExportOrdersOfAllStores)
-            query = query.Where(order => order.StoreId == store!.Id);
+            query = query.Where(order => order.StoreId == store.Id);
 
         var deliveryMethods = await query
-            .Select(order => order.ShippingMethod!)
+            .Select(order => order.ShippingMethod)
             .Distinct()
             .ToListAsync();
 
