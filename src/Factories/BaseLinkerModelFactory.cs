@@ -76,14 +76,14 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
               .ToList();
         }
 
-        private static void AddSelectItemIfMissing(IList<SelectListItem> list, string? value, string text)
+        private static void AddSelectItemIfMissing(IList<SelectListItem> list, string value, string text)
         {
             if (string.IsNullOrWhiteSpace(value) || value == "Select" || list.Any(item => string.Equals(item.Value, value, StringComparison.InvariantCultureIgnoreCase)))
                 return;
             list.Add(new SelectListItem(text, value));
         }
 
-        private static string GetStoreRootUrl(Store? store)
+        private static string GetStoreRootUrl(Store store)
         {
             string url = store?.Url ?? string.Empty;
             return !url.EndsWith('/') ? url + "/" : url;
@@ -299,7 +299,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Factories
             return model;
         }
 
-        public virtual async Task<BaseLinkerOrderCardModel?> PrepareOrderCardModelAsync(Order order, bool canEdit, bool canViewLog)
+        public virtual async Task<BaseLinkerOrderCardModel> PrepareOrderCardModelAsync(Order order, bool canEdit, bool canViewLog)
         {
             ArgumentNullException.ThrowIfNull(order);
             BaseLinkerSettings settings = await _settingService.LoadSettingAsync<BaseLinkerSettings>(order.StoreId);

@@ -381,8 +381,8 @@ public partial class BaseLinkerApiService : IBaseLinkerApiService
     /// Posts the order now.
     /// </summary>
     /// <param name="order">Order.</param>
-    /// <returns>True when all pending queue requests were processed successfully; otherwise error message.</returns>
-    public virtual async Task<(bool Success, string Error)> PushNowAsync(Order order)
+    /// <returns>True when all pending queue requests were processed successfully, with the message to show.</returns>
+    public virtual async Task<(bool Success, string Message)> PushNowAsync(Order order)
     {
         ArgumentNullException.ThrowIfNull(order);
 

@@ -51,8 +51,8 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
     private readonly ITaxService _taxService;
     private readonly IUrlRecordService _urlRecordService;
     private readonly TaxSettings _taxSettings;
-    private MeasureWeight? _weightMeasure;
-    private MeasureDimension? _dimensionMeasure;
+    private MeasureWeight _weightMeasure;
+    private MeasureDimension _dimensionMeasure;
     private bool _measuresLoaded;
 
     public BaseLinkerCatalogService(
@@ -247,7 +247,7 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
             }
 
             var rate = await GetTaxRateAsync(product, context);
-            ProductAttributeCombination? combination = null;
+            ProductAttributeCombination combination = null;
             if (variantId > 0)
             {
                 combination = await _productAttributeService.GetProductAttributeCombinationByIdAsync(variantId);
@@ -314,7 +314,7 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
     }
 
     /// <summary>Pobiera produkt i potwierdza jego przypisanie do dostepnego sklepu.</summary>
-    private async Task<Product?> GetProductInStoreAsync(int productId, Store store)
+    private async Task<Product> GetProductInStoreAsync(int productId, Store store)
     {
         if (productId <= 0) return null;
         var product = await _productService.GetProductByIdAsync(productId);
@@ -523,18 +523,18 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
 
     private class CatalogContext
     {
-        public Store Store { get; set; } = null!;
-        public BaseLinkerSettings Settings { get; set; } = null!;
+        public Store Store { get; set; }
+        public BaseLinkerSettings Settings { get; set; }
         public int LanguageId { get; set; }
-        public string CurrencyCode { get; set; } = null!;
-        public Customer DefaultCustomer { get; set; } = null!;
-        public string StoreUrl { get; set; } = null!;
+        public string CurrencyCode { get; set; }
+        public Customer DefaultCustomer { get; set; }
+        public string StoreUrl { get; set; }
         public Dictionary<int, decimal> TaxRates { get; } = new();
     }
 
     private class CatalogData
     {
-        public ILookup<int, ProductAttributeCombination> CombinationsByProduct { get; set; } = null!;
-        public ILookup<int, ProductWarehouseInventory> InventoryByProduct { get; set; } = null!;
+        public ILookup<int, ProductAttributeCombination> CombinationsByProduct { get; set; }
+        public ILookup<int, ProductWarehouseInventory> InventoryByProduct { get; set; }
     }
 }

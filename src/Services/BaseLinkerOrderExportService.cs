@@ -58,7 +58,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
     private readonly IShippingMethodsService _shippingMethodsService;
     private readonly IStateProvinceService _stateProvinceService;
     private readonly Dictionary<string, string> _paymentMethodNameCache = new(StringComparer.OrdinalIgnoreCase);
-    private MeasureWeight? _primaryWeightMeasure;
+    private MeasureWeight _primaryWeightMeasure;
     private bool _primaryWeightMeasureResolved;
     #endregion
 
@@ -157,7 +157,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
     /// </summary>
     /// <param name="value">Raw list value.</param>
     /// <returns>Normalized items.</returns>
-    public static IList<string> SplitList(string? value)
+    public static IList<string> SplitList(string value)
     {
         return (value ?? string.Empty).Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
     }
@@ -175,7 +175,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             : [(int)OrderStatus.Pending, (int)OrderStatus.Processing, (int)OrderStatus.Complete];
     }
 
-    private static bool MatchesCodPaymentMethod(BaseLinkerSettings settings, string? paymentMethodSystemName)
+    private static bool MatchesCodPaymentMethod(BaseLinkerSettings settings, string paymentMethodSystemName)
     {
         if (string.IsNullOrWhiteSpace(paymentMethodSystemName))
             return false;
@@ -188,7 +188,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
 
     #region Private methods
 
-    private async Task<(string FullName, string Company, string Address, string City, string PostCode, string State, string Country, (string CountryCode, string Phone, string Email) Contact)> MapAddressAsync(Address? address, int languageId)
+    private async Task<(string FullName, string Company, string Address, string City, string PostCode, string State, string Country, (string CountryCode, string Phone, string Email) Contact)> MapAddressAsync(Address address, int languageId)
     {
         if (address is null)
             return (string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, (string.Empty, string.Empty, string.Empty));
@@ -212,7 +212,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
             ));
     }
 
-    private async Task<string> ResolveVatNumberAsync(Order order, Address? billingAddress, BaseLinkerSettings settings)
+    private async Task<string> ResolveVatNumberAsync(Order order, Address billingAddress, BaseLinkerSettings settings)
     {
         if (!string.IsNullOrWhiteSpace(order.VatNumber))
             return order.VatNumber.Trim();
@@ -231,7 +231,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
         return customer?.VatNumber?.Trim() ?? string.Empty;
     }
 
-    private async Task<string> GetOrderAttributeValueAsync(Order order, string? key)
+    private async Task<string> GetOrderAttributeValueAsync(Order order, string key)
     {
         if (string.IsNullOrWhiteSpace(key))
             return string.Empty;
@@ -482,7 +482,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
     /// <param name="store">Current store.</param>
     /// <param name="settings">Plugin settings.</param>
     /// <returns>Language identifier.</returns>
-    public virtual async Task<int> GetCatalogLanguageIdAsync(Store? store, BaseLinkerSettings settings)
+    public virtual async Task<int> GetCatalogLanguageIdAsync(Store store, BaseLinkerSettings settings)
     {
         if (settings.CatalogLanguageId > 0)
             return settings.CatalogLanguageId;
@@ -568,7 +568,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
     /// <param name="store">Current store.</param>
     /// <param name="settings">Plugin settings.</param>
     /// <returns>BaseLinker order payload.</returns>
-    public virtual async Task<ConnectorOrder> PrepareOrderAsync(Order order, Store? store, BaseLinkerSettings settings)
+    public virtual async Task<ConnectorOrder> PrepareOrderAsync(Order order, Store store, BaseLinkerSettings settings)
     {
         ArgumentNullException.ThrowIfNull(order);
 
@@ -679,7 +679,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
     /// <param name="store">Current store.</param>
     /// <param name="settings">Plugin settings.</param>
     /// <returns>Connector response.</returns>
-    public virtual async Task<ConnectorResult> StatusesListAsync(Store? store, BaseLinkerSettings settings)
+    public virtual async Task<ConnectorResult> StatusesListAsync(Store store, BaseLinkerSettings settings)
     {
         var languageId = await GetCatalogLanguageIdAsync(store, settings);
 
@@ -707,7 +707,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
     /// <param name="store">Current store.</param>
     /// <param name="settings">Plugin settings.</param>
     /// <returns>Connector response.</returns>
-    public virtual async Task<ConnectorResult> DeliveryMethodsListAsync(Store? store, BaseLinkerSettings settings)
+    public virtual async Task<ConnectorResult> DeliveryMethodsListAsync(Store store, BaseLinkerSettings settings)
     {
         foreach (var method in await _shippingMethodsService.GetAllShippingMethodsAsync())
         {
@@ -753,7 +753,7 @@ public partial class BaseLinkerOrderExportService : IBaseLinkerOrderExportServic
     /// <param name="store">Current store.</param>
     /// <param name="settings">Plugin settings.</param>
     /// <returns>Connector response.</returns>
-    public virtual async Task<ConnectorResult> PaymentMethodsListAsync(Store? store, BaseLinkerSettings settings)
+    public virtual async Task<ConnectorResult> PaymentMethodsListAsync(Store store, BaseLinkerSettings settings)
     {
         foreach (var plugin in await _paymentPluginManager.LoadAllPluginsAsync())
         {

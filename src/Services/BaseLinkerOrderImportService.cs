@@ -10,6 +10,7 @@ using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
 using Nop.Core.Events;
 using Nop.Services.Common;
@@ -37,7 +38,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Services;
 public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
 {
     /// <summary>Address settings.</summary>
-    private readonly Nop.Core.Domain.Common.AddressSettings _addressSettings;
+    private readonly AddressSettings _addressSettings;
     /// <summary>Currency settings (used for the primary store currency).</summary>
     private readonly CurrencySettings _currencySettings;
     private readonly IAddressService _addressService;
@@ -80,7 +81,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
     /// <param name="productService">Product service.</param>
     /// <param name="stateProvinceService">State/province service.</param>
     /// <param name="taxSettings">Store tax-display settings.</param>
-    public BaseLinkerOrderImportService(Nop.Core.Domain.Common.AddressSettings addressSettings,
+    public BaseLinkerOrderImportService(AddressSettings addressSettings,
         CurrencySettings currencySettings,
         IAddressService addressService,
         IBaseLinkerRecordService recordService,
@@ -142,25 +143,25 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
         public decimal TaxRate { get; set; }
 
         /// <summary>Resolved nopCommerce product; null when no product was resolved.</summary>
-        public Product? Product { get; set; }
+        public Product Product { get; set; }
 
         /// <summary>Resolved attribute combination, when one was found.</summary>
-        public ProductAttributeCombination? Combination { get; set; }
+        public ProductAttributeCombination Combination { get; set; }
 
         /// <summary>True when no product matched and the configured placeholder product should be used.</summary>
         public bool UsesPlaceholder { get; set; }
 
         /// <summary>Attribute name supplied by BaseLinker for the line.</summary>
-        public string? AttributeName { get; set; }
+        public string AttributeName { get; set; }
 
         /// <summary>Human-readable selected attribute labels supplied by BaseLinker.</summary>
-        public string? AttributeText { get; set; }
+        public string AttributeText { get; set; }
     }
 
     /// <summary>
-    /// <inheritdoc cref="IBaseLinkerOrderImportService.OrderAddAsync(Nop.Core.Domain.Stores.Store, BaseLinkerSettings, ConnectorRequest)"/>
+    /// <inheritdoc cref="IBaseLinkerOrderImportService.OrderAddAsync(Store, BaseLinkerSettings, ConnectorRequest)"/>
     /// </summary>
-    public virtual async Task<ConnectorResult> OrderAddAsync(Nop.Core.Domain.Stores.Store store, BaseLinkerSettings settings, ConnectorRequest request)
+    public virtual async Task<ConnectorResult> OrderAddAsync(Store store, BaseLinkerSettings settings, ConnectorRequest request)
     {
         if (settings.TestMode)
             throw new ConnectorException(BaseLinkerDefaults.ErrorTestMode, "Order import is disabled while test mode is on.");
@@ -173,7 +174,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
         if (!products.Any())
             throw new ConnectorException(BaseLinkerDefaults.ErrorBadParameters, "Order has no products.");
 
-        ConnectorResult? result = null;
+        ConnectorResult result = null;
 
         // Best-effort serialization against concurrent imports of the same BaseLinker order (retry up to 3 times).
         var lockTaken = false;
@@ -213,7 +214,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
     /// <param name="email">E-mail used for both customer and address fallback fields.</param>
     /// <param name="phone">Phone used for both customer and address fallback fields.</param>
     /// <returns>Mapped nopCommerce address entity.</returns>
-    private async Task<Nop.Core.Domain.Common.Address> BuildAddressAsync(ConnectorRequest request, string prefix, string? email, string? phone)
+    private async Task<Address> BuildAddressAsync(ConnectorRequest request, string prefix, string email, string phone)
     {
         var name = (request.Get(prefix + "fullname") ?? string.Empty).Trim();
         var split = name.LastIndexOf(' ');
@@ -229,7 +230,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
             : await _stateProvinceService.GetStateProvinceByAbbreviationAsync(stateCode, country.Id);
 
         var address1 = request.Get(prefix + "address")?.Trim();
-        return new Nop.Core.Domain.Common.Address
+        return new Address
         {
             FirstName = CommonHelper.EnsureMaximumLength(firstName, 400),
             LastName = CommonHelper.EnsureMaximumLength(lastName, 400),
@@ -246,11 +247,11 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
     }
 
     /// <summary>Resolves BaseLinker order products to existing catalog items.</summary>
-    private async Task<List<ResolvedOrderLine>> ResolveLinesAsync(Newtonsoft.Json.Linq.JArray products, BaseLinkerSettings settings)
+    private async Task<List<ResolvedOrderLine>> ResolveLinesAsync(JArray products, BaseLinkerSettings settings)
     {
         var lines = new List<ResolvedOrderLine>();
         var errors = new List<string>();
-        Product? placeholder = null;
+        Product placeholder = null;
 
         foreach (var item in products)
         {
@@ -271,8 +272,8 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
                 continue;
 
             // Bundle attributes become the line's human-readable attribute text.
-            if (item is Newtonsoft.Json.Linq.JObject itemObject &&
-                itemObject.GetValue("bundle", StringComparison.OrdinalIgnoreCase) is Newtonsoft.Json.Linq.JArray bundle &&
+            if (item is JObject itemObject &&
+                itemObject.GetValue("bundle", StringComparison.OrdinalIgnoreCase) is JArray bundle &&
                 bundle.Any())
             {
                 line.AttributeText = string.Join(", ", bundle
@@ -366,7 +367,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
     }
 
     /// <summary>Creates the nopCommerce order for a BaseLinker order, or returns the order already imported for it.</summary>
-    private async Task<ConnectorResult> OrderAddInternalAsync(Nop.Core.Domain.Stores.Store store, BaseLinkerSettings settings, ConnectorRequest request, long baseLinkerId, Newtonsoft.Json.Linq.JArray products)
+    private async Task<ConnectorResult> OrderAddInternalAsync(Store store, BaseLinkerSettings settings, ConnectorRequest request, long baseLinkerId, JArray products)
     {
         var existingLink = await _baseLinkerRecordService.GetImportedLinkByBaseLinkerIdAsync(baseLinkerId);
         if (existingLink != null)
@@ -383,7 +384,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
             var alreadyLinked = shopOrder is { Deleted: false } && shopOrder.StoreId == store.Id &&
                 await _baseLinkerRecordService.GetLinkByOrderIdAsync(shopOrderId) != null;
             if (alreadyLinked)
-                return Success(shopOrder!.Id, $"BaseLinker order {baseLinkerId} is already linked to order {shopOrder.Id}.");
+                return Success(shopOrder.Id, $"BaseLinker order {baseLinkerId} is already linked to order {shopOrder.Id}.");
         }
 
         var lines = await ResolveLinesAsync(products, settings);
@@ -391,7 +392,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
         var email = request.Get("email")?.Trim() ?? string.Empty;
         var phone = request.Get("phone")?.Trim() ?? string.Empty;
 
-        Customer? customer = null;
+        Customer customer = null;
         if (settings.OrderAddAssignToRegisteredCustomer && !string.IsNullOrEmpty(email))
         {
             var registered = await _customerService.GetCustomerByEmailAsync(email);
@@ -445,13 +446,13 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
 
         var orderStatus = (ConnectorRequest.ParseInt(request.Get("status_id")) ?? 0) switch
         {
-            30 => OrderStatus.Complete,
-            40 => OrderStatus.Cancelled,
+            BaseLinkerDefaults.StatusComplete => OrderStatus.Complete,
+            BaseLinkerDefaults.StatusCancelled => OrderStatus.Cancelled,
             _ => OrderStatus.Processing
         };
 
         var paid = request.GetFlag("paid");
-        var shipEnabled = lines.Any(line => line.Product!.IsShipEnabled);
+        var shipEnabled = lines.Any(line => line.Product.IsShipEnabled);
         var paymentMethodSystemName = await ResolveSystemNameAsync(ConnectorRequest.ParseInt(request.Get("payment_method_id")) ?? 0);
 
         var languageId = store.DefaultLanguageId;
@@ -525,7 +526,7 @@ public class BaseLinkerOrderImportService : IBaseLinkerOrderImportService
 
         foreach (var line in lines)
         {
-            var product = line.Product!;
+            var product = line.Product;
             var attributesXml = line.UsesPlaceholder ? null : line.Combination?.AttributesXml;
 
             string attributeDescription;

@@ -153,8 +153,8 @@ public class BaseLinkerOrderUpdateService : IBaseLinkerOrderUpdateService
         var orderItems = await _orderService.GetOrderItemsAsync(order.Id);
         foreach (var orderItem in orderItems)
         {
-            var item = await _productService.GetProductByIdAsync(orderItem.ProductId);
-            if (item is not { IsShipEnabled: true })
+            var product = await _productService.GetProductByIdAsync(orderItem.ProductId);
+            if (product is not { IsShipEnabled: true })
                 continue;
 
             var addableQuantity = await _orderService.GetTotalNumberOfItemsCanBeAddedToShipmentAsync(orderItem);
@@ -163,7 +163,7 @@ public class BaseLinkerOrderUpdateService : IBaseLinkerOrderUpdateService
 
             totalWeight += (orderItem.ItemWeight ?? 0) * addableQuantity;
 
-            foreach (var (warehouseId, quantity) in await PlanStockWithdrawalAsync(item, addableQuantity))
+            foreach (var (warehouseId, quantity) in await PlanStockWithdrawalAsync(product, addableQuantity))
                 withdrawals.Add((orderItem.Id, quantity, warehouseId));
         }
 
@@ -315,7 +315,7 @@ public class BaseLinkerOrderUpdateService : IBaseLinkerOrderUpdateService
     {
         var statusId = ConnectorRequest.ParseInt(value) ?? 0;
 
-        if (!new[] { (int)OrderStatus.Pending, (int)OrderStatus.Processing, 25, 27, (int)OrderStatus.Complete, (int)OrderStatus.Cancelled }.Contains(statusId))
+        if (!new[] { (int)OrderStatus.Pending, (int)OrderStatus.Processing, BaseLinkerDefaults.StatusShipped, BaseLinkerDefaults.StatusDelivered, (int)OrderStatus.Complete, (int)OrderStatus.Cancelled }.Contains(statusId))
         {
             result.Notes.Add($"BaseLinker skipped the order status update for the order {order.Id}: the value \"{value}\" is not a registered order status.");
             result.LogLevel = BaseLinkerLogLevel.Warning;
@@ -356,13 +356,13 @@ public class BaseLinkerOrderUpdateService : IBaseLinkerOrderUpdateService
 
                 break;
 
-            case 25:
+            case BaseLinkerDefaults.StatusShipped:
                 await ApplyShippingUpdateAsync(order, settings, notes);
                 await AddOrderNoteAsync(order.Id, "BaseLinker marked the order as shipped.");
 
                 break;
 
-            case 27:
+            case BaseLinkerDefaults.StatusDelivered:
                 await ApplyShippingUpdateAsync(order, settings, notes);
                 await DeliverShippedShipmentsAsync(order, settings, notes);
                 await AddOrderNoteAsync(order.Id, "BaseLinker marked the order as delivered.");
@@ -376,8 +376,7 @@ public class BaseLinkerOrderUpdateService : IBaseLinkerOrderUpdateService
                     await DeliverShippedShipmentsAsync(order, settings, notes);
                 }
 
-                var freshOrder = await _orderService.GetOrderByIdAsync(order.Id) ?? order;
-                order = freshOrder;
+                order = await _orderService.GetOrderByIdAsync(order.Id) ?? order;
 
                 if (order.OrderStatus != OrderStatus.Complete && order.OrderStatus != OrderStatus.Cancelled)
                     await ChangeOrderStatusAsync(order, OrderStatus.Complete);
@@ -522,7 +521,7 @@ public class BaseLinkerOrderUpdateService : IBaseLinkerOrderUpdateService
         record.CourierName = CommonHelper.EnsureMaximumLength(courier, 400);
         record.TrackingUrl = CommonHelper.EnsureMaximumLength(trackingUrl, 1000);
         record.LastUpdateOnUtc = DateTime.UtcNow;
-        record.LastUpdateType = "delivery_number";
+        record.LastUpdateType = UpdateTypeDeliveryNumber;
         record.LastUpdateValue = CommonHelper.EnsureMaximumLength(number, 400);
         await _recordService.UpdateLinkAsync(record);
 

@@ -126,7 +126,7 @@ namespace MelveVo.Plugin.Misc.BaseLinker.Services
             {
                 // The link already exists (e.g. created concurrently) — load the existing one.
                 return await GetLinkByOrderIdAsync(orderId)
-                    ?? throw new Nop.Core.NopException($"BaseLinker: link record for order #{orderId} could not be stored.");
+                    ?? throw new NopException($"BaseLinker: link record for order #{orderId} could not be stored.");
             }
         }
 

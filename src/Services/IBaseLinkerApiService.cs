@@ -90,6 +90,6 @@ public interface IBaseLinkerApiService
     /// Sends one order to BaseLinker immediately.
     /// </summary>
     /// <param name="order">Order.</param>
-    /// <returns>Success flag and the error text.</returns>
-    Task<(bool Success, string Error)> PushNowAsync(Order order);
+    /// <returns>Success flag and the message to show.</returns>
+    Task<(bool Success, string Message)> PushNowAsync(Order order);
 }
