@@ -509,13 +509,13 @@ public partial class BaseLinkerCatalogService : IBaseLinkerCatalogService
         if (pageCount > 1)
             response["pages"] = pageCount;
 
-        var entity = prices ? "Returned prices" : "Returned quantity";
+        var returned = prices ? "Returned prices" : "Returned quantity";
         return new ConnectorResult
         {
             Response = EmptyJsonAsArray(response),
             Count = pageProducts.Count,
             LogType = BaseLinkerLogType.Catalog,
-            Summary = $"{entity} for {pageProducts.Count} of {productCount} products, page {page}/{Math.Max(pageCount, 1)}."
+            Summary = $"{returned} for {pageProducts.Count} of {productCount} products, page {page}/{Math.Max(pageCount, 1)}."
         };
     }
 
